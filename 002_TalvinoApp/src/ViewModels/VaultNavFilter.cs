@@ -1,0 +1,11 @@
+/*
+ * Lists the vault list filters: all entries, favorites, or entries by category.
+ */
+namespace Talvino.App.ViewModels;
+
+public enum VaultNavFilter
+{
+    All,
+    Favorites,
+    Category
+}
