@@ -101,7 +101,7 @@ public sealed class QrEntryService
 
         // The wallet-compact path uses a separate crypto routine and has no fallback, so anything
         // over the level-L limit fails with its own message.
-        if (mode == QrExportMode.WalletCompact)
+        if (mode == QrExportMode.Wallet)
         {
             var compact = BuildPayload(entry, key, salt, kdfParams, groupName, includeHistory: false, includeNotes: false, walletCompact: true);
             if (compact.Length <= EccLowMaxChars)

@@ -84,7 +84,7 @@ public sealed class VaultExportCoordinator
 
         // Only the whole-vault export may continue with zero entries. A folder with no entries
         // stops here with a notice titled by the scope.
-        if (export.EntryCount == 0 && scope.Kind != VaultExportScopeKind.AllEntries)
+        if (export.EntryCount == 0 && scope.Kind != VaultExportScopeKind.All)
         {
             _host.ShowNotification(
                 Strings.Get("Export_ScopeEmptyNotice"),
@@ -93,7 +93,7 @@ public sealed class VaultExportCoordinator
             return false;
         }
 
-        var dialogTitle = scope.Kind == VaultExportScopeKind.AllEntries
+        var dialogTitle = scope.Kind == VaultExportScopeKind.All
             ? Strings.Get("Export_DialogTitle")
             : Strings.Format("Export_ScopedDialogTitleFormat", export.ScopeTitle);
 

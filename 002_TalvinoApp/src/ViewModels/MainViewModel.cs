@@ -3178,7 +3178,7 @@ public sealed class MainViewModel : ObservableObject
                     try
                     {
                         var payload = _qrService.EncryptEntryToPayload(
-                            entry, encKey, encSalt, activeKdf, groupName, QrExportMode.PasswrieOnly);
+                            entry, encKey, encSalt, activeKdf, groupName, QrExportMode.Wallet);
                         pdfEntries.Add(new QrPdfEntryItem(payload, entry.Title, entry.Username, groupName));
                     }
                     catch (InvalidOperationException)
