@@ -441,7 +441,7 @@ public sealed partial class MainWindow : Window
         {
             Title = title,
             Content = box,
-            PrimaryButtonText = Strings.Get("Common_OK"),
+            PrimaryButtonText = Strings.Get("Common_Ok"),
             CloseButtonText = Strings.Get("Common_Cancel"),
             DefaultButton = ContentDialogButton.Primary,
             XamlRoot = Content.XamlRoot,

@@ -31,7 +31,7 @@ public sealed class VaultEntry
     public bool IsFavorite { get; set; }
 
     /// <summary>Order in the favorites list. Lower comes first.</summary>
-    public int FavoriteSortIndex { get; set; }
+    public int? FavoriteSortIndex { get; set; }
 
     /// <summary>Base32 secret or otpauth:// URI.</summary>
     public string? TotpSecret { get; set; }

@@ -20,7 +20,7 @@ using Microsoft.UI.Xaml;
 using Talvino.Core.Localization;
 using Talvino.Core.Models;
 using Talvino.Core.Services;
-using Talvino.Core.Services.Interfaces;
+using Talvino.Core.ViewModels;
 
 namespace Talvino.App.ViewModels;
 
@@ -2335,7 +2335,7 @@ public sealed class MainViewModel : ObservableObject
         };
 
         // Without overwrite, template defaults only fill values the entry does not set already.
-        _templates.ApplyTemplate(entry, template, overwrite: false);
+        _templates.ApplyTemplate(entry, template, clearEmptyFields: false);
 
         _vaultData.Entries.Add(entry);
         var node = new VaultTreeNodeViewModel(entry);
@@ -2379,7 +2379,7 @@ public sealed class MainViewModel : ObservableObject
         var template = _templates.ResolveTemplate(_vaultData, templateId);
         // Overwrite replaces the entry's template-controlled fields and custom fields; the change
         // is pending, not saved.
-        _templates.ApplyTemplate(SelectedEntry, template, overwrite: true);
+        _templates.ApplyTemplate(SelectedEntry, template, clearEmptyFields: true);
         RefreshCustomFields();
         NotifyStandardFieldVisibilityChanged();
         UpdateHasUnsavedChanges();
@@ -2766,6 +2766,8 @@ public sealed class MainViewModel : ObservableObject
 
         IsPasswordHistoryExpanded = !IsPasswordHistoryExpanded;
     }
+
+    public void ToggleHistoryItemRevealed(PasswordHistoryItemViewModel item) => item.IsRevealed = !item.IsRevealed;
 
     public async Task RestorePasswordFromHistoryAsync(PasswordHistoryItemViewModel item)
     {

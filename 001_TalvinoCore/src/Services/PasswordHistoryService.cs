@@ -1,0 +1,37 @@
+/*
+ * Keeps each entry's earlier passwords, newest first.
+ */
+using Talvino.Core.Models;
+
+namespace Talvino.Core.Services;
+
+public sealed class PasswordHistoryService
+{
+    public void RecordPasswordChange(VaultEntry entry, string previousPassword)
+    {
+        ArgumentNullException.ThrowIfNull(entry);
+        if (string.IsNullOrEmpty(previousPassword)) return;
+
+        entry.PasswordHistory.Insert(0, new PasswordHistoryEntry { Password = previousPassword, ChangedAt = DateTimeOffset.UtcNow });
+    }
+
+    /// <summary>
+    /// Makes the chosen old password current again. False when it already is. The replaced
+    /// password is recorded when the vault is next saved.
+    /// </summary>
+    public bool RestorePassword(VaultEntry entry, PasswordHistoryEntry historyEntry)
+    {
+        ArgumentNullException.ThrowIfNull(entry);
+        ArgumentNullException.ThrowIfNull(historyEntry);
+        if (string.Equals(entry.Password, historyEntry.Password, StringComparison.Ordinal)) return false;
+
+        entry.Password = historyEntry.Password;
+        return true;
+    }
+
+    public void ClearHistory(VaultEntry entry)
+    {
+        ArgumentNullException.ThrowIfNull(entry);
+        entry.PasswordHistory.Clear();
+    }
+}
