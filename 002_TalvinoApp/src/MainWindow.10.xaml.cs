@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.IO;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using Talvino.App.ViewModels;
-using Talvino.Core.Crypto;
 using Talvino.Core.Localization;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;

@@ -162,35 +162,8 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Returns the text box contents exactly as typed, which may be empty or whitespace, or null
-    /// when cancelled; callers must check for empty names themselves.
-    /// </summary>
-    private async Task<string?> PromptForGroupNameAsync(string title, string initialValue)
-    {
-        var textBox = new TextBox
-        {
-            PlaceholderText = Strings.Get("Dialog_GroupNamePlaceholder"),
-            Text = initialValue
-        };
-        var contentDialog = new ContentDialog
-        {
-            Title = title,
-            Content = textBox,
-            PrimaryButtonText = Strings.Get("Common_Ok"),
-            CloseButtonText = Strings.Get("Common_Cancel"),
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = RootGrid.XamlRoot,
-            RequestedTheme = CurrentDialogTheme
-        };
-
-        return await contentDialog.ShowAsync() == ContentDialogResult.Primary
-            ? textBox.Text
-            : null;
-    }
-
-    /// <summary>
     /// Shows counts from the analysis and, only when there are conflicts, radio buttons for the
-    /// resolution. Returns null on cancel. With no conflicts it returns SkipExisting as a fixed
+    /// resolution. Returns null on cancel. With no conflicts it returns Skip as a fixed
     /// value, since the user was offered no choice.
     /// </summary>
     private async Task<ImportConflictResolution?> ShowImportSummaryAsync(ImportAnalysis analysis)
@@ -223,8 +196,8 @@ public sealed partial class MainWindow : Window
             });
             var options = new[]
             {
-                (Label: Strings.Get("Import_ConflictSkip"), Value: ImportConflictResolution.SkipExisting),
-                (Label: Strings.Get("Import_ConflictOverwrite"), Value: ImportConflictResolution.OverwriteWithIncoming),
+                (Label: Strings.Get("Import_ConflictSkip"), Value: ImportConflictResolution.Skip),
+                (Label: Strings.Get("Import_ConflictOverwrite"), Value: ImportConflictResolution.Overwrite),
                 (Label: Strings.Get("Import_ConflictKeepNewer"), Value: ImportConflictResolution.KeepNewer),
                 (Label: Strings.Get("Import_ConflictKeepBoth"), Value: ImportConflictResolution.KeepBoth)
             };
@@ -269,7 +242,7 @@ public sealed partial class MainWindow : Window
         // selection.
         return analysis.HasConflicts
             ? selectedResolution
-            : ImportConflictResolution.SkipExisting;
+            : ImportConflictResolution.Skip;
     }
 
     /// <summary>

@@ -22,7 +22,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Talvino.App.Services;
 using Talvino.App.ViewModels;
-using Talvino.Core.Security;
 using Talvino.Core.Localization;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;

@@ -17,8 +17,6 @@ using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Media;
 using Talvino.App.Services;
 using Talvino.App.ViewModels;
-using Talvino.Core.Generators;
-using Talvino.Core.Imports;
 using Talvino.Core.Models;
 using Talvino.Core.Services;
 using Windows.ApplicationModel.DataTransfer;
@@ -60,7 +58,7 @@ public sealed partial class MainWindow : Window
     private long _autoLockTimerToken;
     private NotificationManager? _notifications;
 
-    private ExportCoordinator? _exportCoordinator;
+    private VaultExportCoordinator? _exportCoordinator;
     private BeyondCompareImportCoordinator? _beyondCompareImportCoordinator;
     private PresentationFilterCoordinator? _presentationFilterCoordinator;
     /// <summary>

@@ -31,11 +31,6 @@ namespace Talvino.App;
 
 public sealed partial class MainWindow : Window
 {
-    /// <summary>
-    /// A single stateless instance serves every visibility binding in the window.
-    /// </summary>
-    private static readonly IValueConverter BoolToVisibility = new BoolToVisibilityConverter();
-
     private InfoBar CreateSharewareBanner()
     {
         var banner = new InfoBar();
@@ -103,20 +98,4 @@ public sealed partial class MainWindow : Window
             Mode = mode,
             Converter = converter
         };
-
-    private sealed partial class BoolToVisibilityConverter : IValueConverter
-    {
-        /// <summary>
-        /// Only a boxed true gives Visible, so false, null or a non-boolean value all collapse the
-        /// element.
-        /// </summary>
-        public object Convert(object value, Type targetType, object parameter, string language) =>
-            value is true ? Visibility.Visible : Visibility.Collapsed;
-
-        /// <summary>
-        /// Visible maps back to true, and Collapsed or any other value maps to false.
-        /// </summary>
-        public object ConvertBack(object value, Type targetType, object parameter, string language) =>
-            value is Visibility.Visible;
-    }
 }

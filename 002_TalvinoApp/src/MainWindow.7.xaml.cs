@@ -76,6 +76,7 @@ namespace Talvino.App
             ViewModel = viewModel;
             InitializeComponent();
             BindViewModel();
+            _exportCoordinator = new VaultExportCoordinator(ViewModel, new ExportHostAdapter(this));
             SystemBackdrop = new MicaBackdrop();
             // Clearing the grid's own brush keeps it from painting over the Mica backdrop set just
             // above.

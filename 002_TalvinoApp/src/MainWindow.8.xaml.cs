@@ -14,7 +14,6 @@ using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Talvino.App.Resources;
 using Talvino.App.ViewModels;
 using Talvino.Core.Models;
 using System;
@@ -29,12 +28,6 @@ namespace Talvino.App;
 
 public sealed partial class MainWindow : Window
 {
-    /// <summary>
-    /// Source of every binding, read when each binding is built, so replacing this value later
-    /// would not retarget bindings that already exist.
-    /// </summary>
-    private MainViewModel ViewModel { get; }
-
     // Sidebar
     private readonly ListView categoryListView = new ListView();
     private readonly Border favoritesFilterHighlight = new Border();
@@ -100,22 +93,5 @@ public sealed partial class MainWindow : Window
             Path = new PropertyPath(path),
             Mode = BindingMode.TwoWay
         };
-    }
-
-    private sealed class BoolToVisibilityConverter : IValueConverter
-    {
-        public object Convert(object value, Type targetType, object parameter, string language)
-        {
-            // Only a boxed true shows the element; false, null or any non-bool value collapses it,
-            // so a null flag gives Collapsed.
-            return value is true ? Visibility.Visible : Visibility.Collapsed;
-        }
-
-        public object ConvertBack(object value, Type targetType, object parameter, string language)
-        {
-            // Maps Visible back to true, and Collapsed or any value that is not a Visibility to
-            // false.
-            return value is Visibility visibility && visibility == Visibility.Visible;
-        }
     }
 }

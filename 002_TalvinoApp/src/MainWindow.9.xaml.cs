@@ -19,7 +19,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
 using Windows.Storage.Pickers;
-using Talvino.App.Utilities;
 using Talvino.App.ViewModels;
 using Talvino.Core.Models;
 using Talvino.Core.Services;

@@ -21,6 +21,7 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Talvino.Core.Models;
 using Talvino.Core.Services;
 using Talvino.Core.Localization;
+using Talvino.App.Helpers;
 using Talvino.App.ViewModels;
 using System;
 using System.Collections.Generic;

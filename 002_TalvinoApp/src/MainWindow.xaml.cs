@@ -24,17 +24,14 @@ using Microsoft.UI.Xaml.Navigation;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using Talvino.Core.Audit;
 using Talvino.Core.Models;
 using Talvino.Core.Services;
-using Talvino.Core.Vaults;
 using Talvino.Core.ViewModels;
 using Talvino.App.Controls;
 using Microsoft.UI.Xaml.Input;
 using Windows.Storage;
 using System.Threading;
 using Talvino.Core.Localization;
-using Talvino.App.Security;
 using Talvino.App.Services;
 
 namespace Talvino.App

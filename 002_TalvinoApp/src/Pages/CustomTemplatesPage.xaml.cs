@@ -4,8 +4,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Talvino.App.Controls;
-using Talvino.App.Localization;
-using Talvino.App.Utilities;
 using Talvino.App.ViewModels;
 using Talvino.Core.Localization;
 using Talvino.Core.Models;

@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Talvino.App.Controls;
-using Talvino.App.Localization;
 using Talvino.App.ViewModels;
 using Talvino.Core.Localization;
 using Talvino.Core.Models;

@@ -6,8 +6,9 @@
  */
 using System.Net.Mail;
 using Talvino.Core.Models;
+using Talvino.Core.Services;
 
-namespace Talvino.Core.Services;
+namespace Talvino.App.Services;
 
 public sealed class FileLicenseService
 {
