@@ -57,6 +57,10 @@ public sealed partial class MainWindow : Window
     private readonly VaultManager _vault;
     private long _autoLockTimerToken;
     private NotificationManager? _notifications;
+    private readonly AppSettingsService _settingsService = new(null, WindowsHelloService.ProtectBytes, WindowsHelloService.UnprotectBytes);
+    private AppSettings _appSettings;
+    /// <summary>Set while one of the window's ContentDialogs is open, so a second one is refused.</summary>
+    private bool _isDialogOpen;
 
     private VaultExportCoordinator? _exportCoordinator;
     private BeyondCompareImportCoordinator? _beyondCompareImportCoordinator;

@@ -74,6 +74,8 @@ namespace Talvino.App
             // Source. InitializeComponent must run before the bindings too, so that the named
             // controls they target already exist.
             ViewModel = viewModel;
+            _appSettings = _settingsService.Load();
+            ViewModel.LoadGroupExpandedStates(_appSettings.GroupExpandedStates);
             InitializeComponent();
             BindViewModel();
             _exportCoordinator = new VaultExportCoordinator(ViewModel, new ExportHostAdapter(this));
