@@ -28,13 +28,13 @@ public sealed class PasswordAuditService
         ArgumentNullException.ThrowIfNull(entries);
         var now = DateTimeOffset.UtcNow;
         var withPasswords = entries.Where(e => !string.IsNullOrEmpty(e.Password)).ToList();
+        var byPassword = withPasswords.ToLookup(e => e.Password, StringComparer.Ordinal);
         var results = new List<PasswordAuditEntryResult>(withPasswords.Count);
         foreach (var entry in withPasswords)
         {
             var weakReason = GetWeakReason(entry.Password);
-            var reusedWith = withPasswords
+            var reusedWith = byPassword[entry.Password]
                 .Where(o => o.Id != entry.Id
-                    && string.Equals(o.Password, entry.Password, StringComparison.Ordinal)
                     && Math.Abs((o.UpdatedAt - entry.UpdatedAt).TotalDays) <= reuseWindowDays)
                 .Select(o => o.Title)
                 .ToList();
