@@ -1,6 +1,5 @@
 /*
- * The partial main window keeps listeners that carry control edits and selection changes between
- * the view and its view model, and it builds three dialogs in code. The first dialog asks for a
+ * The partial main window builds three dialogs in code. The first dialog asks for a
  * password and decrypts an imported encrypted vault. The second lets the user choose how an import
  * conflict is resolved. The third pages through the vault entries with masked fields. The decrypt
  * dialog holds a deferral while decryption is awaited, so a failed attempt keeps it open for a
@@ -20,119 +19,6 @@ namespace Talvino.App;
 
 public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window, global::Microsoft.UI.Xaml.Markup.IComponentConnector
 {
-    private partial class MainWindow_obj1_Bindings : global::Microsoft.UI.Xaml.Markup.IComponentConnector, IMainWindow_Bindings
-    {
-        private partial class MainWindow_obj1_BindingsTracking
-        {
-            /// <summary>
-            /// Keeps at most one PropertyChanged subscription, on the object last passed in.
-            /// Passing the same object again does nothing, so handlers never stack up. Passing null
-            /// only detaches from the previous object.
-            /// </summary>
-            public void UpdateChildListeners_ViewModel_MultiSelection(global::Talvino.App.ViewModels.EntrySelectionViewModel obj)
-            {
-                if (obj != cache_ViewModel_MultiSelection)
-                {
-                    if (cache_ViewModel_MultiSelection != null)
-                    {
-                        // The handler is detached before the reference is dropped; otherwise the
-                        // old selection object would keep raising events into this tracker after
-                        // it was replaced.
-                        cache_ViewModel_MultiSelection.PropertyChanged -= PropertyChanged_ViewModel_MultiSelection;
-                        cache_ViewModel_MultiSelection = null;
-                    }
-                    if (obj != null)
-                    {
-                        cache_ViewModel_MultiSelection = obj;
-                        obj.PropertyChanged += PropertyChanged_ViewModel_MultiSelection;
-                    }
-                }
-            }
-            
-            /// <summary>
-            /// Registers a dependency-property callback on SelectedValue. Each change is copied
-            /// back into the bound source through UpdateTwoWay_18, provided the binding object can
-            /// still be resolved.
-            /// </summary>
-            public void RegisterTwoWayListener_18(global::Microsoft.UI.Xaml.Controls.ComboBox sourceObject)
-            {
-                sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.Primitives.Selector.SelectedValueProperty, (sender, prop) =>
-                {
-                    MainWindow_obj1_Bindings bindings = this.TryGetBindingObject();
-                    if (bindings != null)  // A binding object may not be available if the application is in the process of shutting down.
-                    {
-                        bindings.UpdateTwoWay_18_SelectedValue();
-                    }
-                });
-            }
-            
-            /// <summary>
-            /// Same pattern as the combo box listener, but it watches TextProperty. Whenever the
-            /// text changes it calls the matching UpdateTwoWay method, and the next four listeners
-            /// work the same way for their own text boxes.
-            /// </summary>
-            public void RegisterTwoWayListener_26(global::Microsoft.UI.Xaml.Controls.TextBox sourceObject)
-            {
-                sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.TextBox.TextProperty, (sender, prop) =>
-                {
-                    MainWindow_obj1_Bindings bindings = this.TryGetBindingObject();
-                    if (bindings != null)  // A binding object may not be available if the application is in the process of shutting down.
-                    {
-                        bindings.UpdateTwoWay_26_Text();
-                    }
-                });
-            }
-            
-            public void RegisterTwoWayListener_44(global::Microsoft.UI.Xaml.Controls.TextBox sourceObject)
-            {
-                sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.TextBox.TextProperty, (sender, prop) =>
-                {
-                    MainWindow_obj1_Bindings bindings = this.TryGetBindingObject();
-                    if (bindings != null)  // A binding object may not be available if the application is in the process of shutting down.
-                    {
-                        bindings.UpdateTwoWay_44_Text();
-                    }
-                });
-            }
-            
-            public void RegisterTwoWayListener_77(global::Microsoft.UI.Xaml.Controls.TextBox sourceObject)
-            {
-                sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.TextBox.TextProperty, (sender, prop) =>
-                {
-                    MainWindow_obj1_Bindings bindings = this.TryGetBindingObject();
-                    if (bindings != null)  // A binding object may not be available if the application is in the process of shutting down.
-                    {
-                        bindings.UpdateTwoWay_77_Text();
-                    }
-                });
-            }
-            
-            public void RegisterTwoWayListener_86(global::Microsoft.UI.Xaml.Controls.TextBox sourceObject)
-            {
-                sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.TextBox.TextProperty, (sender, prop) =>
-                {
-                    MainWindow_obj1_Bindings bindings = this.TryGetBindingObject();
-                    if (bindings != null)  // A binding object may not be available if the application is in the process of shutting down.
-                    {
-                        bindings.UpdateTwoWay_86_Text();
-                    }
-                });
-            }
-            
-            public void RegisterTwoWayListener_181(global::Microsoft.UI.Xaml.Controls.TextBox sourceObject)
-            {
-                sourceObject.RegisterPropertyChangedCallback(global::Microsoft.UI.Xaml.Controls.TextBox.TextProperty, (sender, prop) =>
-                {
-                    MainWindow_obj1_Bindings bindings = this.TryGetBindingObject();
-                    if (bindings != null)  // A binding object may not be available if the application is in the process of shutting down.
-                    {
-                        bindings.UpdateTwoWay_181_Text();
-                    }
-                });
-            }
-        }
-    }
-
     /// <summary>
     /// Returns decrypted vault data only when the dialog closes through its primary button. The
     /// primary click handler cancels the close on an empty password, a null decrypt result or an

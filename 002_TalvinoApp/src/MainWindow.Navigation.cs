@@ -1,0 +1,90 @@
+/*
+ * The window's input handlers for the jobs that the other partial files leave without a trigger:
+ * unlocking with the master password or the PIN, the sidebar filters, the search box, the entry
+ * list with its multi-selection, and the buttons that start and save an edit.
+ */
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Talvino.App.ViewModels;
+using Windows.System;
+
+namespace Talvino.App;
+
+public sealed partial class MainWindow
+{
+    private async void UnlockButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (await ViewModel.CreateOrUnlockAsync(MasterPasswordBox.Password))
+        {
+            MasterPasswordBox.Password = string.Empty;
+        }
+    }
+
+    private void MasterPasswordBox_KeyDown(object sender, KeyRoutedEventArgs e)
+    {
+        if (e.Key == VirtualKey.Enter)
+        {
+            UnlockButton_Click(sender, e);
+        }
+    }
+
+    private async void PinUnlockBox_KeyDown(object sender, KeyRoutedEventArgs e)
+    {
+        if (e.Key == VirtualKey.Enter)
+        {
+            await TryUnlockWithPinAsync();
+        }
+    }
+
+    private void AllEntriesButton_Click(object sender, RoutedEventArgs e) => ViewModel.SelectNavFilter(VaultNavFilter.All);
+
+    private void FavoritesButton_Click(object sender, RoutedEventArgs e) => ViewModel.SelectNavFilter(VaultNavFilter.Favorites);
+
+    private void CategoryList_ItemClick(object sender, ItemClickEventArgs e)
+    {
+        if (e.ClickedItem is CategoryItemViewModel category)
+        {
+            ViewModel.SelectNavFilter(VaultNavFilter.Category, category.Id);
+        }
+    }
+
+    private void SearchTextBox_TextChanged(object sender, TextChangedEventArgs e) => ViewModel.SearchQuery = SearchTextBox.Text;
+
+    private void EntriesListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (EntriesListView.SelectedItem is EntryListItemViewModel item)
+        {
+            ViewModel.SelectEntryFromList(item.Id);
+        }
+    }
+
+    private void EntryMultiSelectCheckBox_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is CheckBox { Tag: EntryListItemViewModel item })
+        {
+            ViewModel.ToggleMultiSelectEntry(item.Id);
+        }
+    }
+
+    private void MultiSelectToggleButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (ViewModel.MultiSelection.IsMultiSelectMode)
+        {
+            ViewModel.ExitMultiSelectMode();
+        }
+        else
+        {
+            ViewModel.EnterMultiSelectMode();
+        }
+    }
+
+    private async void ExportSelectedButton_Click(object sender, RoutedEventArgs e) => await _exportCoordinator!.ExportSelectedEntriesAsync();
+
+    private void EditEntryButton_Click(object sender, RoutedEventArgs e) => ViewModel.BeginEditEntry();
+
+    private async void SaveEntryButton_Click(object sender, RoutedEventArgs e) => await ViewModel.CommitEditEntryAsync();
+
+    private void ViewPasswordRevealButton_Click(object sender, RoutedEventArgs e) =>
+        ViewModel.IsPasswordRevealedInView = !ViewModel.IsPasswordRevealedInView;
+}
