@@ -79,6 +79,19 @@ namespace Talvino.App
             InitializeComponent();
             BindViewModel();
             _exportCoordinator = new VaultExportCoordinator(ViewModel, new ExportHostAdapter(this));
+            // Settings changes that come in bursts (auto-lock, tray, auto-type) are written once,
+            // half a second after the last of them.
+            _saveSettingsTimer = DispatcherQueue.CreateTimer();
+            _saveSettingsTimer.Interval = TimeSpan.FromMilliseconds(500);
+            _saveSettingsTimer.IsRepeating = false;
+            _saveSettingsTimer.Tick += (_, _) =>
+            {
+                if (_pendingAutoLockSettingsSave)
+                {
+                    _pendingAutoLockSettingsSave = false;
+                    _settingsService.Save(_appSettings);
+                }
+            };
             SystemBackdrop = new MicaBackdrop();
             // Clearing the grid's own brush keeps it from painting over the Mica backdrop set just
             // above.

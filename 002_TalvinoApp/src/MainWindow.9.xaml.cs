@@ -259,6 +259,10 @@ public sealed partial class MainWindow : Window
             // The checkbox exists only when optionLabel is non-empty; without it optionChecked is
             // always false.
             CheckBox? optionCheckBox = null;
+            ContentDialog dialog = null!;
+            // The Remove button is enabled only while the typed name matches the item's name.
+            void UpdateDeleteConfirmButton() =>
+                dialog.IsPrimaryButtonEnabled = string.Equals(confirmInput.Text.Trim(), itemName, StringComparison.Ordinal);
             if (!string.IsNullOrEmpty(optionLabel))
             {
                 optionCheckBox = new CheckBox
@@ -274,7 +278,7 @@ public sealed partial class MainWindow : Window
             }
 
             // DefaultButton is Close, so pressing Enter cancels instead of deleting.
-            var dialog = new ContentDialog
+            dialog = new ContentDialog
             {
                 Title = Talvino.Core.Localization.Strings.Get("Common_Delete"),
                 Content = panel,
