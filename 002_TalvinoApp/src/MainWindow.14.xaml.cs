@@ -21,6 +21,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Talvino.App.Services;
+using Talvino.Core.Services;
 using Talvino.App.ViewModels;
 using Talvino.Core.Localization;
 using Windows.ApplicationModel.DataTransfer;
@@ -267,7 +268,8 @@ public sealed partial class MainWindow : Window
             {
                 categoriesPanel.Children.Clear();
                 var normalized = (filter ?? string.Empty).Trim();
-                foreach (var group in CategoryIcons.CategorySets)
+                foreach (var group in IconCatalog.Categories.Select(category =>
+                    (Category: category, Icons: IconCatalog.All.Where(i => i.Category == category).Select(i => i.Name).ToArray())))
                 {
                     // An empty filter uses the group's own array without copying it.
                     var iconNames = normalized.Length == 0
@@ -285,11 +287,13 @@ public sealed partial class MainWindow : Window
                         Foreground = secondaryTextBrush
                     });
 
-                    var grid = new UniformGrid
+                    // Six 44-pixel tiles a row, 8 pixels apart.
+                    var grid = new VariableSizedWrapGrid
                     {
-                        Columns = 6,
-                        RowSpacing = 8,
-                        ColumnSpacing = 8
+                        Orientation = Orientation.Horizontal,
+                        MaximumRowsOrColumns = 6,
+                        ItemWidth = 52,
+                        ItemHeight = 52
                     };
 
                     foreach (var iconName in iconNames)

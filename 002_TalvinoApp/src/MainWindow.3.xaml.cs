@@ -255,7 +255,7 @@ public sealed partial class MainWindow : Window
         // _quickUnlockData holds, and availability is still passed through.
         if (ViewModel.IsDuressSession)
         {
-            SettingsPanel.LoadQuickUnlockState(_windowsHelloAvailable, windowsHelloEnabled: false, pinConfigured: false);
+            SettingsPanel.LoadQuickUnlockState(_windowsHelloAvailable, windowsHelloEnabled: false, pinEnabled: false);
             return;
         }
         // Windows Hello counts as enabled when a protected key string is stored, and a PIN counts
@@ -263,7 +263,7 @@ public sealed partial class MainWindow : Window
         SettingsPanel.LoadQuickUnlockState(
             _windowsHelloAvailable,
             windowsHelloEnabled: !string.IsNullOrEmpty(_quickUnlockData.WindowsHelloProtectedKeyBase64),
-            pinConfigured: _quickUnlockData.Pin is not null);
+            pinEnabled: _quickUnlockData.Pin is not null);
     }
 
     private void CloseSettings()
@@ -366,8 +366,8 @@ public sealed partial class MainWindow : Window
                 {
                     new TextBlock
                     {
-                        // The message is formatted with LicenseService.SharewareEntryLimit.
-                        Text = Strings.Format("Shareware_LimitMessageFormat", LicenseService.SharewareEntryLimit),
+                        // The message is formatted with SharewarePolicy.FreeEntryLimit.
+                        Text = Strings.Format("Shareware_LimitMessageFormat", SharewarePolicy.FreeEntryLimit),
                         TextWrapping = TextWrapping.WrapWholeWords
                     },
                     new TextBlock
@@ -448,7 +448,7 @@ public sealed partial class MainWindow : Window
         SettingsPanel.LoadQuickUnlockState(
             _windowsHelloAvailable,
             windowsHelloEnabled: !ViewModel.IsDuressSession && !string.IsNullOrEmpty(_quickUnlockData.WindowsHelloProtectedKeyBase64),
-            pinConfigured: !ViewModel.IsDuressSession && _quickUnlockData.Pin is not null);
+            pinEnabled: !ViewModel.IsDuressSession && _quickUnlockData.Pin is not null);
         SettingsPanel.LoadDuressState(ViewModel.HasDuressPasswordConfigured);
         SettingsPanel.LoadLicenseState(ViewModel.LicenseStatusSummary, ViewModel.IsLicensed);
         SettingsPanel.RefreshTemplates(ViewModel.GetAvailableTemplates());
@@ -1057,7 +1057,7 @@ public sealed partial class MainWindow : Window
                 return null;
 
             var pin = dialog.PrimaryText;
-            if (!QuickUnlockService.IsValidPin(pin ?? string.Empty))
+            if (!QuickUnlockService.IsValidPinFormat(pin ?? string.Empty, out _))
             {
                 await ShowInfoDialogAsync(Strings.Get("Pin_InvalidTitle"), Strings.Get("Pin_InvalidMessage"));
                 continue;

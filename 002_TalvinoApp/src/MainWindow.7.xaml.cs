@@ -24,6 +24,8 @@ using Windows.Graphics;
 using Windows.System;
 using Windows.UI.Core;
 
+using Talvino.App.Services;
+
 namespace Talvino.App
 {
     /// <summary>

@@ -231,7 +231,7 @@ public sealed partial class MainWindow : Window
                 }
                 catch (Exception e)
                 {
-                    DebugLogger.LogException("ConfirmDestructiveWithOption.CopyButton", e);
+                    System.Diagnostics.Debug.WriteLine($"ConfirmDestructiveWithOption.CopyButton: {e}");
                 }
             };
             Grid.SetColumn(copyButton, 1);

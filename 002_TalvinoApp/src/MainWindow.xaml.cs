@@ -418,7 +418,7 @@ namespace Talvino.App
             // RequestedTheme is copied from RootGrid so the dialog matches the window's theme.
             var dialog = new EntryAutoTypeDialog(ViewModel.SelectedEntry.Title, ViewModel.SelectedEntry.AutoTypeWindowTitlePattern)
             {
-                XamlRoot = XamlRoot,
+                XamlRoot = Content.XamlRoot,
                 RequestedTheme = RootGrid.RequestedTheme
             };
 
@@ -760,9 +760,7 @@ namespace Talvino.App
         /// </summary>
         private async void GeneratePasswordButton_Click(object sender, RoutedEventArgs e)
         {
-            var options = PasswordOptions.CreateDefault();
-            options.Length = 20;
-            var password = PasswordGenerator.Generate(options);
+            var password = new PasswordGeneratorService().Generate(length: 20);
 
             var panel = new StackPanel { Spacing = 8 };
 
@@ -795,7 +793,7 @@ namespace Talvino.App
                 PrimaryButtonText = Strings.Get("Common_Use"),
                 CloseButtonText = Strings.Get("Common_Cancel"),
                 DefaultButton = ContentDialogButton.Primary,
-                XamlRoot = XamlRoot
+                XamlRoot = Content.XamlRoot
             };
 
             if (await dialog.ShowAsync() == ContentDialogResult.Primary)
