@@ -280,14 +280,14 @@ public sealed partial class MainWindow : Window
         {
             // Checks the flag after saving instead of assuming success, so a save that leaves
             // changes pending stops the caller's action.
-            await ViewModel.SaveAsync();
+            await ViewModel.SaveVaultAsync();
             return !ViewModel.HasUnsavedChanges;
         }
 
         if (result == ContentDialogResult.Secondary)
         {
-            // Discard is done by reloading, which drops the in-memory edits.
-            await ViewModel.ReloadAsync();
+            // Discard drops the in-memory edits.
+            ViewModel.DiscardUnsavedChanges();
             return !ViewModel.HasUnsavedChanges;
         }
 

@@ -134,10 +134,9 @@ namespace Talvino.App
             // has already read the args.
             args.Cancel = true;
 
-            // Any result other than AllowClose leaves the cancellation in place, and the window
-            // stays open.
-            var result = await ViewModel.HandleWindowClosingAsync();
-            if (result == MainWindowCloseResult.AllowClose)
+            // Unsaved changes are saved or discarded first; a cancel, or a save that leaves changes
+            // pending, keeps the cancellation in place, and the window stays open.
+            if (await EnsureUnsavedChangesHandledAsync())
             {
                 // The flag is set before Close so that, if closing raises Closing again, the
                 // handler returns at once instead of asking the view model a second time.
@@ -150,14 +149,14 @@ namespace Talvino.App
         {
         }
 
-        private async void PasswordEntryGrid_KeyDown(object sender, KeyRoutedEventArgs e)
+        private void PasswordEntryGrid_KeyDown(object sender, KeyRoutedEventArgs e)
         {
             // The key state is masked with Down because it can also carry the Locked flag. The
             // letter C without Control, or any other key, does nothing here.
             if (e.Key == VirtualKey.C &&
                 (InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Control) & CoreVirtualKeyStates.Down) == CoreVirtualKeyStates.Down)
             {
-                await ViewModel.OnCopySelectedPasswordShortcutAsync();
+                CopyPasswordButton_Click(sender, e);
             }
         }
 

@@ -471,7 +471,7 @@ namespace Talvino.App
                         },
                         new TextBlock
                         {
-                            Text = Strings.Format("Dialog_EntryDetailFormat", string.IsNullOrWhiteSpace(entry.UserName) ? "-" : entry.UserName, entry.Url),
+                            Text = Strings.Format("Dialog_EntryDetailFormat", string.IsNullOrWhiteSpace(entry.Username) ? "-" : entry.Username, entry.Url),
                             TextWrapping = TextWrapping.Wrap
                         }
                     }

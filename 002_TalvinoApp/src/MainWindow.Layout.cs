@@ -45,7 +45,7 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window, globa
         // ring in one horizontal row.
         var hintText = new TextBlock
         {
-            Text = Strings.Format("Import_CachedPasswordHint", ViewModel.ActiveStoragePath),
+            Text = Strings.Format("Import_CachedPasswordHint", ViewModel.VaultPath),
             Opacity = 0.7,
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center,
@@ -232,7 +232,7 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window, globa
     /// </summary>
     private async void ViewQrView(object sender, RoutedEventArgs e)
     {
-        IReadOnlyList<VaultEntry> entries = ViewModel.Entries;
+        IReadOnlyList<VaultEntry> entries = ViewModel.GetAllEntries();
         if (entries.Count == 0)
             return;
 

@@ -798,7 +798,11 @@ namespace Talvino.App
 
             if (await dialog.ShowAsync() == ContentDialogResult.Primary)
             {
-                ViewModel.UpdateSelectedEntryPassword(passwordBox.Text);
+                if (ViewModel.SelectedEntry is { } entry)
+                {
+                    entry.Password = passwordBox.Text;
+                    ViewModel.NotifyVaultModified();
+                }
                 SyncEntryPasswordBox();
             }
         }
