@@ -39,6 +39,47 @@ public sealed partial class MainWindow : Window
         /// </summary>
         public VaultData? DecryptedResult;
         public string? AcceptedPassword;
+
+        /// <summary>
+        /// Decrypts with the typed password; an empty password or a failed decryption keeps the
+        /// dialog open with an error. The deferral holds the close until the attempt ends.
+        /// </summary>
+        public async void OnPrimaryButtonClick(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+        {
+            var deferral = args.GetDeferral();
+            try
+            {
+                var password = PasswordBox.Password;
+                ErrorText.Visibility = Visibility.Collapsed;
+                if (string.IsNullOrEmpty(password))
+                {
+                    ErrorText.Text = Strings.Get("Import_EnterDecryptPasswordError");
+                    ErrorText.Visibility = Visibility.Visible;
+                    args.Cancel = true;
+                    return;
+                }
+
+                BusyRing.IsActive = true;
+                BusyRing.Visibility = Visibility.Visible;
+                DecryptedResult = await Owner.ViewModel.TryDecryptImportWithPasswordAsync(Envelope, password);
+                if (DecryptedResult is null)
+                {
+                    ErrorText.Text = Strings.Get("Import_InvalidPasswordOrCorrupted");
+                    ErrorText.Visibility = Visibility.Visible;
+                    args.Cancel = true;
+                }
+                else
+                {
+                    AcceptedPassword = password;
+                }
+            }
+            finally
+            {
+                BusyRing.IsActive = false;
+                BusyRing.Visibility = Visibility.Collapsed;
+                deferral.Complete();
+            }
+        }
     }
 
     /// <summary>

@@ -67,6 +67,19 @@ namespace Talvino.App
         }
 
         /// <summary>
+        /// The window App starts; with startMinimized (the --minimized switch or a start with
+        /// Windows) it opens minimized.
+        /// </summary>
+        public MainWindow(bool startMinimized)
+            : this()
+        {
+            if (startMinimized && _appWindow?.Presenter is OverlappedPresenter presenter)
+            {
+                presenter.Minimize();
+            }
+        }
+
+        /// <summary>
         /// Initializes a new <see cref="MainWindow"/> with an explicit
         /// <see cref="MainViewModel"/>.
         /// </summary>

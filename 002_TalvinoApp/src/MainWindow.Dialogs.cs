@@ -570,7 +570,9 @@ namespace Talvino.App
                 {
                     // Decryption failures throw; they are caught below and shown, and then the
                     // loop shows the prompt again.
-                    return (CryptoHelper.DecryptVault(envelope, password), password);
+                    var plain = await ViewModel.TryDecryptImportWithPasswordAsync(envelope, password)
+                        ?? throw new InvalidOperationException(Strings.Get("Import_InvalidPasswordOrCorrupted"));
+                    return (plain, password);
                 }
                 catch (Exception ex)
                 {

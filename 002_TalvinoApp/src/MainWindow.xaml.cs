@@ -413,7 +413,7 @@ namespace Talvino.App
         /// </summary>
         private async Task ShowEntryAutoTypeDialogAsync()
         {
-            if (ViewModel.SelectedEntry is null || XamlRoot is null) return;
+            if (ViewModel.SelectedEntry is null || Content.XamlRoot is null) return;
 
             // RequestedTheme is copied from RootGrid so the dialog matches the window's theme.
             var dialog = new EntryAutoTypeDialog(ViewModel.SelectedEntry.Title, ViewModel.SelectedEntry.AutoTypeWindowTitlePattern)
