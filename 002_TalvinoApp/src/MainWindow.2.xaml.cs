@@ -870,37 +870,11 @@ public sealed partial class MainWindow : Window
             }
         }
 
-        var payload = new VaultExport
-        {
-            Vault =
-            [
-                new VaultGroup
-                {
-                    // An entry with no group goes under Constants.DefaultGroupName, so the payload
-                    // always names a group.
-                    Name = string.IsNullOrWhiteSpace(entry.Group) ? Constants.DefaultGroupName : entry.Group,
-                    Entries =
-                    {
-                        new VaultEntry
-                        {
-                            Title = entry.Title,
-                            User = entry.User,
-                            Password = entry.Password,
-                            Url = string.IsNullOrWhiteSpace(entry.Url) ? null : entry.Url,
-                            Notes = string.IsNullOrWhiteSpace(entry.Notes) ? null : entry.Notes,
-                            Color = string.IsNullOrWhiteSpace(entry.Color) ? null : entry.Color,
-                            Icon = string.IsNullOrWhiteSpace(entry.Icon) ? null : entry.Icon,
-                        },
-                    },
-                },
-            ],
-        };
-
         string json;
         byte[] qrBytes;
         try
         {
-            json = SerializeVaultExport(payload);
+            json = await ViewModel.BuildSelectedEntryQrPayloadAsync();
         }
         catch (Exception ex)
         {
@@ -910,9 +884,9 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            qrBytes = QrCodeRenderer.RenderBinary(json);
+            qrBytes = ViewModel.GenerateQrPng(json);
         }
-        catch (CryptographicException)
+        catch (QRCoder.Exceptions.DataTooLongException)
         {
             await ShowInfoDialogAsync(Strings.Get("Dialog_QrExportTitle"), Strings.Get("Dialog_QrExportTooLarge"));
             return;
@@ -971,60 +945,6 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        string json;
-        try
-        {
-            // A null result means no QR code was found in the image, which is reported apart from
-            // read errors.
-            var rgba = await QrImportService.DecodeQrFromFileAsync(file);
-            if (rgba is null)
-            {
-                await ShowInfoDialogAsync(Strings.Get("Dialog_QrImportTitle"), Strings.Get("Dialog_QrImportNoQrFound"));
-                return;
-            }
-
-            // The pixel width and height are cast to int for the payload decoder.
-            json = QrImportService.DecodeQrPayload(rgba.Bytes, (int)rgba.PixelWidth, (int)rgba.PixelHeight);
-        }
-        catch (Exception ex)
-        {
-            await ShowInfoDialogAsync(Strings.Get("Dialog_QrImportTitle"), Strings.Format("Dialog_QrImportReadFailed", ex.Message));
-            return;
-        }
-
-        // A null parse result means the decoded text is not a recognized export, so nothing is
-        // imported.
-        var incoming = QrImportService.ParseQrPayload(json);
-        if (incoming is null)
-        {
-            await ShowInfoDialogAsync(Strings.Get("Dialog_QrImportTitle"), Strings.Get("Dialog_QrImportUnrecognized"));
-            return;
-        }
-
-        // Unlike the CSV path, this call leaves AnalyzeImport's second argument at its default.
-        var analysis = ViewModel.AnalyzeImport(incoming);
-        if (analysis.TotalIncomingEntries == 0)
-        {
-            await ShowInfoDialogAsync(Strings.Get("Dialog_QrImportTitle"), Strings.Get("Dialog_QrImportEmpty"));
-            return;
-        }
-
-        var resolution = await PromptImportSummaryAsync(analysis);
-        if (resolution is null)
-        {
-            return;
-        }
-
-        try
-        {
-            var result = await ViewModel.ApplyImportAsync(analysis, resolution.Value);
-            SyncEntriesListSelection();
-            UpdateRightPaneVisibility();
-            NotifyImportOutcome(result, "Notify_QrImportSuccess", "Dialog_QrImportTitle");
-        }
-        catch (Exception ex)
-        {
-            await ShowInfoDialogAsync(Strings.Get("Dialog_QrImportTitle"), Strings.Format("Dialog_QrImportSaveFailed", ex.Message));
-        }
+        await ImportQrFromFileAsync(file);
     }
 }
