@@ -900,119 +900,22 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Changes the master password. ChangeMasterPasswordAsync gets the current key derivation
-    /// calibration. The vault is reopened with the new password and loaded into the view model, and
-    /// then marked saved with no pending changes. Any exception in these steps ends in an error
-    /// dialog.
+    /// The settings panel's master and duress password buttons run the same dialogs as the
+    /// window's menu: the view model re-keys the vault, and the quick-unlock record is re-protected
+    /// or cleared there.
     /// </summary>
-    private async void SettingsPanel_ChangeMasterPasswordRequested(object? sender, EventArgs e)
-    {
-        if (ViewModel.IsDuressSession)
-            return;
-        var oldPassword = await PromptPasswordDialogAsync(Strings.Get("Password_CurrentTitle"), Strings.Get("Password_CurrentPrompt"));
-        if (string.IsNullOrEmpty(oldPassword))
-            return;
+    private void SettingsPanel_ChangeMasterPasswordRequested(object? sender, EventArgs e) =>
+        OnChangeMasterPasswordClick(SettingsPanel, new RoutedEventArgs());
 
-        var newPassword = await PromptChangedPasswordDialogAsync();
-        if (string.IsNullOrEmpty(newPassword))
-            return;
+    private void SettingsPanel_ConfigureDuressPasswordRequested(object? sender, EventArgs e) =>
+        OnConfigureDuressClick(SettingsPanel, new RoutedEventArgs());
 
-        try
-        {
-            var kdfCalibration = ViewModel.GetCurrentKeyDerivationCalibration();
-            var result = await _vaultService.ChangeMasterPasswordAsync(_vaultFilePath!, oldPassword, newPassword, kdfCalibration);
-            var reopen = await _vaultService.OpenAsync(_vaultFilePath!, newPassword);
-            ViewModel.LoadVault(reopen.Data, newPassword, result.BackupPath);
-            ViewModel.RegisterSaveSuccess(DateTimeOffset.UtcNow);
-            ViewModel.ResetChangeTracking();
-
-            // After a successful change, both quick unlock methods are reset and the Windows Hello
-            // key is deleted. The emptied record is saved, and the status message reports the
-            // reset.
-            _quickUnlockData.WindowsHelloProtectedKeyBase64 = null;
-            _quickUnlockData.Pin = null;
-            _windowsHelloService.DeleteWindowsHelloKey();
-            await _quickUnlockService.SaveProtectedAsync(_quickUnlockData, _windowsHelloService.ProtectKeyAsync);
-            ViewModel.StatusMessage = Strings.Get("Password_ChangedQuickUnlockReset");
-            await RefreshQuickUnlockSettingsAsync();
-        }
-        catch (Exception ex)
-        {
-            await ShowInfoDialogAsync(Strings.Get("Password_ChangeErrorTitle"), Strings.Format("Password_ChangeFailedFormat", ex.Message));
-        }
-    }
+    private void SettingsPanel_RemoveDuressPasswordRequested(object? sender, EventArgs e) =>
+        HandleRemoveDuressFromSettingsAsync();
 
     /// <summary>
-    /// Sets or replaces the duress password after master password confirmation. It builds an empty
-    /// decoy vault with duress mode off and all template customisations cleared, and writes it with
-    /// ReKeyAsync under the duress password and the current key derivation policy.
-    /// </summary>
-    private async void SettingsPanel_ConfigureDuressPasswordRequested(object? sender, EventArgs e)
-    {
-        if (ViewModel.IsDuressSession)
-            return;
-
-        var statusMessage = ViewModel.HasDuressPasswordConfigured
-            ? Strings.Get("Duress_ReplaceConfirmPrompt")
-            : Strings.Get("Duress_EnableConfirmPrompt");
-
-        if (!await ConfirmMasterPasswordAsync(Strings.Get("Duress_SetupTitle"), statusMessage))
-            return;
-
-        var duressPassword = await PromptCreateDuressPasswordDialogAsync();
-        if (string.IsNullOrEmpty(duressPassword))
-            return;
-
-        var decoyData = VaultData.CreateEmpty();
-        decoyData.Settings.EnableDuressMode = false;
-        decoyData.Settings.DuressPassword = null;
-        decoyData.Settings.Templates.CustomTemplates.Clear();
-        decoyData.Settings.Templates.HiddenDefaultTemplateIds.Clear();
-        decoyData.Settings.Templates.DefaultTemplateOverrides.Clear();
-        var result = await _vaultService.ReKeyAsync(_vaultFilePath!, string.Empty, decoyData, duressPassword, ViewModel.CurrentKeyDerivationPolicy);
-
-        // The new state is recorded in the view model and the change-tracking baseline is
-        // reapplied, so this setup does not show up as unsaved changes. The notification names the
-        // backup path and stays for 7000 ms.
-        ViewModel.SetDuressPasswordConfigured(duressPassword);
-        ViewModel.ReapplyChangeTrackingBaseline();
-        SettingsPanel.LoadDuressState(ViewModel.HasDuressPasswordConfigured);
-        ViewModel.StatusMessage = Strings.Get("Duress_EnabledStatus");
-        ShowNotification(Strings.Format("Duress_EnabledNotificationFormat", result.BackupPath), InfoBarSeverity.Success, Strings.Get("Duress_EnabledNotificationTitle"), closeMs: 7000);
-    }
-
-    /// <summary>
-    /// Removes the duress password. It rebuilds the vault data from all entries with duress mode
-    /// off, the duress password cleared and template customisations emptied. ReKeyAsync then writes
-    /// it under the master password, passing the applied duress password or an empty string as its
-    /// second argument.
-    /// </summary>
-    private async void SettingsPanel_RemoveDuressPasswordRequested(object? sender, EventArgs e)
-    {
-        if (ViewModel.IsDuressSession)
-            return;
-
-        if (!await ConfirmMasterPasswordAsync(Strings.Get("Duress_RemoveTitle"), Strings.Get("Duress_RemovePrompt")))
-            return;
-
-        var allData = ViewModel.BuildVaultDataForSave(ViewModel.GetAllEntries().ToList());
-        allData.Settings.EnableDuressMode = false;
-        allData.Settings.DuressPassword = null;
-        allData.Settings.Templates.CustomTemplates.Clear();
-        allData.Settings.Templates.HiddenDefaultTemplateIds.Clear();
-        allData.Settings.Templates.DefaultTemplateOverrides.Clear();
-
-        var result = await _vaultService.ReKeyAsync(_vaultFilePath!, ViewModel.AppliedDuressPassword ?? string.Empty, allData, ViewModel.MasterPassword!, ViewModel.CurrentKeyDerivationPolicy);
-        ViewModel.ClearDuressPasswordConfigured();
-        ViewModel.ReapplyChangeTrackingBaseline();
-        SettingsPanel.LoadDuressState(false);
-        ViewModel.StatusMessage = Strings.Get("Duress_RemovedStatus");
-        ShowNotification(Strings.Format("Duress_RemovedNotificationFormat", result.BackupPath), InfoBarSeverity.Success, Strings.Get("Duress_RemovedNotificationTitle"), closeMs: 7000);
-    }
-
-    /// <summary>
-    /// Returns true only when the vault file opens with the typed password. An empty or cancelled
-    /// prompt, or any exception from OpenAsync, gives false. The opened result is discarded.
+    /// Returns true only when the typed password is the vault's master password. An empty or
+    /// cancelled prompt gives false.
     /// </summary>
     private async Task<bool> ConfirmMasterPasswordAsync(string title, string description)
     {
@@ -1020,15 +923,7 @@ public sealed partial class MainWindow : Window
         if (string.IsNullOrEmpty(input))
             return false;
 
-        try
-        {
-            await _vaultService.OpenAsync(_vaultFilePath!, input);
-            return true;
-        }
-        catch
-        {
-            return false;
-        }
+        return await ViewModel.VerifyMasterPasswordAsync(input);
     }
 
     /// <summary>
