@@ -646,12 +646,12 @@ namespace Talvino.App
             }
 
             var result = await dialog.ShowAsync();
-            // Secondary only exists in the conflict dialog, so DuplicateAsNew can only be returned
+            // Secondary only exists in the conflict dialog, so KeepBoth can only be returned
             // when a conflict was found; a close or Escape returns null.
             return result switch
             {
-                ContentDialogResult.Primary => hasConflict ? ImportConflictResolution.Merge : ImportConflictResolution.Merge,
-                ContentDialogResult.Secondary => ImportConflictResolution.DuplicateAsNew,
+                ContentDialogResult.Primary => hasConflict ? ImportConflictResolution.KeepNewer : ImportConflictResolution.KeepNewer,
+                ContentDialogResult.Secondary => ImportConflictResolution.KeepBoth,
                 _ => null // Dismissed / Cancelled
             };
         }

@@ -163,15 +163,15 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window, globa
     }
 
     /// <summary>
-    /// Returns the radio selection when Continue is pressed and Cancel for any other close. Every
-    /// path in this method returns a value, and Merge is used unless another option was checked.
+    /// Returns the radio selection when Continue is pressed and null (cancel) for any other close.
+    /// Merge (KeepNewer) is used unless another option was checked.
     /// </summary>
     private async Task<ImportConflictResolution?> ShowImportConflictDialogAsync()
     {
-        var selectedResolution = ImportConflictResolution.Merge;
+        ImportConflictResolution? selectedResolution = ImportConflictResolution.KeepNewer;
         // Each option's Checked handler writes its value into the captured selectedResolution, and
         // the shared GroupName keeps only one option checked at a time.
-        RadioButton CreateOption(string label, ImportConflictResolution value, bool isChecked = false)
+        RadioButton CreateOption(string label, ImportConflictResolution? value, bool isChecked = false)
         {
             var option = new RadioButton { Content = label, GroupName = "ConflictGroup", IsChecked = isChecked };
             option.Checked += (_, _) => selectedResolution = value;
@@ -180,9 +180,9 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window, globa
 
         // Merge starts checked to match the initial value of selectedResolution. If these two
         // disagreed, the result could differ from what the dialog shows.
-        var chooseMergeButton = CreateOption(Strings.Get("Import_MergeOption"), ImportConflictResolution.Merge, true);
+        var chooseMergeButton = CreateOption(Strings.Get("Import_MergeOption"), ImportConflictResolution.KeepNewer, true);
         var chooseOverwriteButton = CreateOption(Strings.Get("Import_OverwriteOption"), ImportConflictResolution.Overwrite);
-        var chooseCancelButton = CreateOption(Strings.Get("Import_CancelImportOption"), ImportConflictResolution.Cancel);
+        var chooseCancelButton = CreateOption(Strings.Get("Import_CancelImportOption"), null);
 
         var content = new StackPanel
         {
@@ -218,9 +218,9 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window, globa
         };
         var result = await dialog.ShowAsync();
         // Closing through the Cancel button ignores the radio choice. Picking the cancel option
-        // and pressing Continue also returns Cancel, through selectedResolution.
+        // and pressing Continue also returns null, through selectedResolution.
         if (result != ContentDialogResult.Primary)
-            return ImportConflictResolution.Cancel;
+            return null;
 
         return selectedResolution;
     }
