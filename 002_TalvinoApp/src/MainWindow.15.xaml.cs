@@ -126,9 +126,6 @@ public sealed partial class MainWindow : Window {
                         isRevealed = !isRevealed;
                         valueText.Text = isRevealed ? rawValue : displayValue;
                         revealButton.Content = isRevealed ? CoreStrings.Get("QrPreview_HideButton") : CoreStrings.Get("QrPreview_RevealButton");
-                        // The audit entry is written on every click, including the click that
-                        // hides the value again.
-                        AppServices.AuditLog.Info("entries", "entry.reveal", $"Revealed {field.Label}", entry.Id);
                     };
                     fieldLayout.Children.Add(revealButton);
                 }

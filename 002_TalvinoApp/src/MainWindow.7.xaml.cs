@@ -97,7 +97,10 @@ namespace Talvino.App
             // The stored quick-unlock record (PIN and Windows Hello) is read once at start, so
             // the PIN box can unlock.
             DispatcherQueue.TryEnqueue(async () =>
-                _quickUnlockData = await _quickUnlockService.LoadProtectedAsync(_windowsHelloService.UnprotectKeyAsync));
+            {
+                _quickUnlockData = await _quickUnlockService.LoadProtectedAsync(_windowsHelloService.UnprotectKeyAsync);
+                UpdateUnlockUiMode();
+            });
             // Settings changes that come in bursts (auto-lock, tray, auto-type) are written once,
             // half a second after the last of them.
             _saveSettingsTimer = DispatcherQueue.CreateTimer();
