@@ -80,6 +80,20 @@ public sealed partial class MainWindow : Window {
             Visibility = Visibility.Collapsed
         };
 
+        // The fields the preview lists, as in ViewQrView: login, password, URL, TOTP secret and the
+        // named custom fields; secrets are masked.
+        static IEnumerable<(string Label, string Value, bool IsMasked)> QrFields(VaultEntry entry) {
+            (string, string?, bool)[] main = [
+                (CoreStrings.Get("QrPreview_UsernameLabel"), entry.Username, false),
+                (CoreStrings.Get("Entry_Password"), entry.Password, true),
+                (CoreStrings.Get("Entry_Url"), entry.Url, false),
+                (CoreStrings.Get("QrPreview_TotpSecretLabel"), entry.TotpSecret, true)];
+            foreach (var (label, value, masked) in main.Concat(entry.CustomFields.Select(f => (f.Name, (string?)f.Value, f.IsHidden)))) {
+                if (!string.IsNullOrWhiteSpace(label) && !string.IsNullOrEmpty(value))
+                    yield return (label, value, masked);
+            }
+        }
+
         // The render and the two navigation handlers share `currentIndex`. Every render clears and
         // rebuilds the whole field list, so the reveal state of each field resets to masked
         // whenever the user moves to another entry.
@@ -91,7 +105,7 @@ public sealed partial class MainWindow : Window {
             indexText.Text = CoreStrings.Format("QrPreview_IndexFormat", currentIndex + 1, entries.Count);
 
             fieldsPanel.Children.Clear();
-            foreach (var field in entry.BuildQrFields()) {
+            foreach (var field in QrFields(entry)) {
                 var fieldLayout = new StackPanel { Spacing = 4 };
                 fieldLayout.Children.Add(new TextBlock {
                     Text = field.Label,
