@@ -531,9 +531,8 @@ namespace Talvino.App
         /// </summary>
         private async Task<(VaultData? plain, string password)> PromptAndDecryptImportWithPasswordAsync(EncryptedVaultEnvelope envelope)
         {
-            // An empty remembered password is normalized to null, so the box starts blank in that
-            // case.
-            var rememberedPassword = string.IsNullOrEmpty(ViewModel.RememberedPassword) ? null : ViewModel.RememberedPassword;
+            // No password is remembered between imports, so the box starts blank.
+            string? rememberedPassword = null;
             var prefillPassword = rememberedPassword;
             // Loops until decryption succeeds or the user cancels. Each attempt builds a new
             // dialog prefilled with the remembered password, not with the password typed in the
