@@ -418,6 +418,7 @@ namespace Talvino.App
             // RequestedTheme is copied from RootGrid so the dialog matches the window's theme.
             var dialog = new EntryAutoTypeDialog(ViewModel.SelectedEntry.Title, ViewModel.SelectedEntry.AutoTypeWindowTitlePattern)
             {
+                IsAutoTypeEnabled = ViewModel.SelectedEntry.AutoTypeEnabled,
                 XamlRoot = Content.XamlRoot,
                 RequestedTheme = RootGrid.RequestedTheme
             };
