@@ -94,6 +94,11 @@ namespace Talvino.App
             InitializeComponent();
             BindViewModel();
             _exportCoordinator = new VaultExportCoordinator(ViewModel, new ExportHostAdapter(this));
+            // The idle time is checked every 30 seconds for the auto-lock on idle.
+            var idleLockTimer = DispatcherQueue.CreateTimer();
+            idleLockTimer.Interval = TimeSpan.FromSeconds(30);
+            idleLockTimer.Tick += IdleLockTimer_Tick;
+            idleLockTimer.Start();
             // The stored quick-unlock record (PIN and Windows Hello) is read once at start, so
             // the PIN box can unlock.
             DispatcherQueue.TryEnqueue(async () =>
