@@ -154,6 +154,24 @@ public class CoreJobTests
     }
 
     [Fact]
+    public void Auto_type_matches_window_by_pattern_title_or_url_label_and_skips_disabled_entries()
+    {
+        var entries = new[]
+        {
+            new VaultEntry { Title = "Pattern", AutoTypeWindowTitlePattern = "*Bank?Portal*" },
+            new VaultEntry { Title = "Pattern elsewhere", Url = "https://mybank.com", AutoTypeWindowTitlePattern = "Other*" },
+            new VaultEntry { Title = "By URL", Url = "login.mybank.co.uk" },
+            new VaultEntry { Title = "Mail" },
+            new VaultEntry { Title = "Disabled", Url = "https://mybank.com", AutoTypeEnabled = false }
+        };
+
+        var matches = new AutoTypeMatcherService().FindMatches(new AutoTypeContext("MyBank Bank Portal - Browser", "browser"), entries);
+
+        Assert.Equal(["Pattern", "By URL"], matches.Select(m => m.Entry.Title));
+        Assert.Empty(new AutoTypeMatcherService().FindMatches(new AutoTypeContext("", "browser"), entries));
+    }
+
+    [Fact]
     public void Template_resolves_custom_type_and_applies_its_fields()
     {
         var service = new EntryTemplateService();

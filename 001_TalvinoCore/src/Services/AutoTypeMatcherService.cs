@@ -1,12 +1,54 @@
 /*
  * Host helpers shared by the browser matcher and the browser save flow: the host of an entry URL,
  * which may be written without a scheme, and the primary label of a host ("mail.example.co.uk"
- * gives "example").
+ * gives "example"). FindMatches picks the entries that fit the window an auto-type hotkey was
+ * pressed in.
  */
+using System.Text.RegularExpressions;
+using Talvino.Core.Models;
+
 namespace Talvino.Core.Services;
 
-public static class AutoTypeMatcherService
+/// <summary>The foreground window at the moment an auto-type hotkey was pressed.</summary>
+public sealed record AutoTypeContext(string WindowTitle, string ProcessName);
+
+public sealed record AutoTypeMatch(VaultEntry Entry);
+
+public sealed class AutoTypeMatcherService
 {
+    /// <summary>
+    /// Entries with auto-type on whose window pattern (* and ? wildcards, case ignored) matches the
+    /// whole window title; an entry without a pattern matches when the window title contains its
+    /// title or the primary label of its URL's host.
+    /// </summary>
+    public IReadOnlyList<AutoTypeMatch> FindMatches(AutoTypeContext context, IEnumerable<VaultEntry> entries)
+    {
+        var windowTitle = context.WindowTitle ?? string.Empty;
+        var matches = new List<AutoTypeMatch>();
+        if (windowTitle.Length == 0) return matches;
+
+        foreach (var entry in entries)
+        {
+            if (!entry.AutoTypeEnabled) continue;
+            if (!string.IsNullOrWhiteSpace(entry.AutoTypeWindowTitlePattern))
+            {
+                var pattern = "^" + Regex.Escape(entry.AutoTypeWindowTitlePattern.Trim()).Replace(@"\*", ".*").Replace(@"\?", ".") + "$";
+                if (Regex.IsMatch(windowTitle, pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
+                    matches.Add(new AutoTypeMatch(entry));
+                continue;
+            }
+
+            var label = TryExtractHost(entry.Url, out var host) ? ExtractPrimaryDomainLabel(host) : string.Empty;
+            if ((label.Length > 0 && windowTitle.Contains(label, StringComparison.OrdinalIgnoreCase))
+                || (!string.IsNullOrWhiteSpace(entry.Title) && windowTitle.Contains(entry.Title.Trim(), StringComparison.OrdinalIgnoreCase)))
+            {
+                matches.Add(new AutoTypeMatch(entry));
+            }
+        }
+
+        return matches;
+    }
+
     private static readonly HashSet<string> SecondLevelLabels = new(StringComparer.OrdinalIgnoreCase)
     {
         "co", "com", "net", "org", "gov", "edu", "ac"
