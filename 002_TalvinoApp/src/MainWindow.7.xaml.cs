@@ -130,6 +130,10 @@ namespace Talvino.App
 
             // Subscribes to AppWindow.Closing, which is where the close confirmation happens.
             InitializeAppWindow();
+            // The auto-type hotkeys arrive as messages to this window.
+            _globalHotkeyService = new GlobalHotkeyService(_hwnd);
+            _globalHotkeyService.HotkeyPressed += async (_, mode) => await HandleAutoTypeHotkeyAsync(mode);
+            RefreshAutoTypeHotkeyRegistration();
             this.Closed += Window_Closed;
         }
 
@@ -138,6 +142,7 @@ namespace Talvino.App
             // The Closing event that can be cancelled lives on AppWindow, not on Window, so the
             // handle is converted to a WindowId and then to this window's AppWindow.
             var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
+            _hwnd = hwnd;
             var windowId = Microsoft.UI.Win32Interop.GetWindowIdFromWindow(hwnd);
             _appWindow = AppWindow.GetFromWindowId(windowId);
 
