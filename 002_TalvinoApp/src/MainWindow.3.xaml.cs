@@ -560,13 +560,13 @@ public sealed partial class MainWindow : Window
         var passwordRegistered = _globalHotkeyService.TryRegister(AutoTypeMode.PasswordOnly, _appSettings.AutoTypePasswordHotkey);
 
         SettingsPanel.UpdateAutoTypeHotkeyStatus(
-            autoTypeEnabled: true,
-            listenerRegistered: listenerRegistered,
-            hotkeyDisplay: _appSettings.AutoTypeHotkey,
-            usernameHotkeyRegistered: usernameRegistered,
-            usernameHotkeyDisplay: _appSettings.AutoTypeUsernameHotkey,
-            passwordHotkeyRegistered: passwordRegistered,
-            passwordHotkeyDisplay: _appSettings.AutoTypePasswordHotkey);
+            enabled: true,
+            fullRegistered: listenerRegistered,
+            fullHotkey: _appSettings.AutoTypeHotkey,
+            usernameRegistered: usernameRegistered,
+            usernameHotkey: _appSettings.AutoTypeUsernameHotkey,
+            passwordRegistered: passwordRegistered,
+            passwordHotkey: _appSettings.AutoTypePasswordHotkey);
     }
 
     /// <summary>
