@@ -134,6 +134,8 @@ namespace Talvino.App
             _globalHotkeyService = new GlobalHotkeyService(_hwnd);
             _globalHotkeyService.HotkeyPressed += async (_, mode) => await HandleAutoTypeHotkeyAsync(mode);
             RefreshAutoTypeHotkeyRegistration();
+            _trayIconService = new TrayIconService(DispatcherQueue, RestoreFromTray);
+            _trayIconService.SetVisible(_appSettings.SystemTrayEnabled);
             this.Closed += Window_Closed;
         }
 
