@@ -136,6 +136,17 @@ namespace Talvino.App
             RefreshAutoTypeHotkeyRegistration();
             _trayIconService = new TrayIconService(DispatcherQueue, RestoreFromTray);
             _trayIconService.SetVisible(_appSettings.SystemTrayEnabled);
+            // The browser bridge answers paired extensions until the window closes.
+            _browserBridge = new BrowserBridgeService(
+                ViewModel,
+                RespondToBrowserPairingRequestAsync,
+                entry => ConfirmMasterPasswordAsync(
+                    Talvino.Core.Localization.Strings.Get("Dialog_MasterPasswordRequiredTitle"),
+                    Talvino.Core.Localization.Strings.Format("Dialog_RepromptCopyPassword", entry.Title)),
+                RestoreFromTray,
+                RunOnUiAsync);
+            RefreshBrowserIntegrationRegistration();
+            _browserBridge.Start();
             this.Closed += Window_Closed;
         }
 
@@ -179,6 +190,7 @@ namespace Talvino.App
 
         private void Window_Closed(object? sender, WindowEventArgs args)
         {
+            _browserBridge?.Dispose();
         }
 
         private void PasswordEntryGrid_KeyDown(object sender, KeyRoutedEventArgs e)

@@ -22,6 +22,19 @@ public sealed class BrowserBridgeResponse
     /// <summary>Set only in the answer to a pairing request that the user accepted.</summary>
     public string? SessionToken { get; set; }
 
+    public List<BrowserMatchItem>? Matches { get; set; }
+
+    public Guid? EntryId { get; set; }
+
+    public string? Username { get; set; }
+
+    /// <summary>The entry's password (get_credentials) or a generated one (generate_password).</summary>
+    public string? Password { get; set; }
+
+    public string? TotpCode { get; set; }
+
+    public string? QrPngBase64 { get; set; }
+
     public static BrowserBridgeResponse Success(string requestId, bool browserIntegrationEnabled, bool unlocked, bool paired) =>
         new() { RequestId = requestId, Ok = true, BrowserIntegrationEnabled = browserIntegrationEnabled, Unlocked = unlocked, Paired = paired };
 
