@@ -5,6 +5,8 @@ using Talvino.Core.Models;
 namespace Talvino.Tests;
 
 /// <summary>The app's settings file and its single-instance signal, as App and MainWindow use them.</summary>
+// The single-instance pipe shares the thread pool with the bridge test; they run one at a time.
+[Collection("Vault folder")]
 public class AppServicesTests
 {
     [Fact]

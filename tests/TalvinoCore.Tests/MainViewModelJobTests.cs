@@ -9,6 +9,8 @@ namespace Talvino.Tests;
 /// One test per vault job, through MainViewModel as the app drives it. Each test points the local
 /// application data folder (XDG_DATA_HOME here) at its own temporary folder.
 /// </summary>
+// Tests that point XDG_DATA_HOME at their own folder run one at a time.
+[Collection("Vault folder")]
 public class MainViewModelJobTests
 {
     private const string Master = "master password 1";

@@ -102,6 +102,8 @@ public sealed class BrowserBridgeService : IDisposable
             }
 
             await writer.WriteLineAsync(JsonSerializer.Serialize(response, Json));
+            // The client closes first, once it has read the response.
+            await reader.ReadLineAsync();
         }
     }
 
