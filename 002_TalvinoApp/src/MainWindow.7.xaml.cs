@@ -136,6 +136,27 @@ namespace Talvino.App
             RefreshAutoTypeHotkeyRegistration();
             _trayIconService = new TrayIconService(DispatcherQueue, RestoreFromTray);
             _trayIconService.SetVisible(_appSettings.SystemTrayEnabled);
+            // Session lock, sleep and minimizing lock the vault, and minimizing hides the window
+            // to the tray, as the settings say.
+            _sessionMonitor = new SystemSessionMonitor(_hwnd);
+            _sessionMonitor.SessionLocked += (_, _) => LockOnSessionEvent(_appSettings.AutoLockOnScreenLock);
+            _sessionMonitor.Suspending += (_, _) => LockOnSessionEvent(_appSettings.AutoLockOnSleep);
+            var wasMinimized = false;
+            _appWindow!.Changed += (_, _) =>
+            {
+                var minimized = _appWindow.Presenter is OverlappedPresenter { State: OverlappedPresenterState.Minimized };
+                if (minimized && !wasMinimized)
+                {
+                    LockOnSessionEvent(_appSettings.AutoLockOnMinimize);
+                    if (_appSettings.MinimizeToTray && _appSettings.SystemTrayEnabled)
+                    {
+                        _appWindow.Hide();
+                        _isHiddenToTray = true;
+                    }
+                }
+
+                wasMinimized = minimized;
+            };
             // The browser bridge answers paired extensions until the window closes.
             _browserBridge = new BrowserBridgeService(
                 ViewModel,
