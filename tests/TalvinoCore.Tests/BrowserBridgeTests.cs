@@ -3,10 +3,14 @@ using System.Text.Json;
 using Talvino.App.Services;
 using Talvino.App.ViewModels;
 using Talvino.Core.Models;
+using Talvino.Core.Services;
 
 namespace Talvino.Tests;
 
-/// <summary>The browser bridge as a paired extension reaches it: one JSON line each way over the pipe.</summary>
+/// <summary>
+/// The browser bridge as a paired extension reaches it (one JSON line each way over the pipe), and
+/// the auto-type hotkey and key mappings.
+/// </summary>
 // Tests that point XDG_DATA_HOME at their own folder run one at a time.
 [Collection("Vault folder")]
 public class BrowserBridgeTests
@@ -60,5 +64,14 @@ public class BrowserBridgeTests
         Assert.Equal((0x1u, 0x7Bu), (modifiers, key));
         Assert.False(GlobalHotkeyService.TryParse("A", out _, out _));
         Assert.False(GlobalHotkeyService.TryParse("Ctrl+A+B", out _, out _));
+    }
+
+    [Fact]
+    public void Auto_type_keys_map_to_virtual_keys_with_arrows_and_delete_extended()
+    {
+        Assert.Equal((0x09, false), InputSimulator.VirtualKeyFor(AutoTypeKey.Tab));
+        Assert.Equal((0x0D, false), InputSimulator.VirtualKeyFor(AutoTypeKey.Enter));
+        Assert.Equal((0x25, true), InputSimulator.VirtualKeyFor(AutoTypeKey.Left));
+        Assert.Equal((0x2E, true), InputSimulator.VirtualKeyFor(AutoTypeKey.Delete));
     }
 }

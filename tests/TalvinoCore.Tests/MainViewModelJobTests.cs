@@ -57,6 +57,21 @@ public class MainViewModelJobTests
     }
 
     [Fact]
+    public async Task Discarding_unsaved_changes_on_close_restores_the_saved_vault()
+    {
+        var vm = await CreateVaultAsync();
+        await AddEntryAsync(vm, "Mail", "Mail-pass-1!");
+        vm.SelectedEntry!.Title = "Changed";
+        vm.NotifyVaultModified();
+        Assert.True(vm.HasUnsavedChanges);
+
+        vm.DiscardUnsavedChanges();
+
+        Assert.False(vm.HasUnsavedChanges);
+        Assert.Equal(["Mail"], Titles(vm));
+    }
+
+    [Fact]
     public async Task A_wrong_master_password_is_refused()
     {
         var vm = await CreateVaultAsync();
