@@ -13,11 +13,8 @@ public sealed class GlobalHotkeyService
     private const uint WmHotkey = 0x0312;
     private const uint ModAlt = 0x1, ModControl = 0x2, ModShift = 0x4, ModWin = 0x8, ModNoRepeat = 0x4000;
 
-    private delegate nint SubclassProc(nint hwnd, uint message, nint wParam, nint lParam, nuint id, nuint data);
-
     private readonly nint _hwnd;
-    // Kept in a field so the garbage collector does not free the callback while Windows holds it.
-    private readonly SubclassProc _subclassProc;
+    private readonly WindowSubclass _subclass;
     private readonly HashSet<int> _registeredIds = [];
 
     [DllImport("user32.dll", SetLastError = true)]
@@ -28,18 +25,10 @@ public sealed class GlobalHotkeyService
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool UnregisterHotKey(nint hwnd, int id);
 
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWindowSubclass(nint hwnd, SubclassProc proc, nuint id, nuint data);
-
-    [DllImport("comctl32.dll")]
-    private static extern nint DefSubclassProc(nint hwnd, uint message, nint wParam, nint lParam);
-
     public GlobalHotkeyService(nint hwnd)
     {
         _hwnd = hwnd;
-        _subclassProc = WindowProc;
-        SetWindowSubclass(hwnd, _subclassProc, 1, 0);
+        _subclass = new WindowSubclass(hwnd, 1, OnMessage);
     }
 
     public event EventHandler<AutoTypeMode>? HotkeyPressed;
@@ -119,14 +108,14 @@ public sealed class GlobalHotkeyService
         _ => 0,
     };
 
-    private nint WindowProc(nint hwnd, uint message, nint wParam, nint lParam, nuint id, nuint data)
+    private bool OnMessage(uint message, nint wParam)
     {
-        if (message == WmHotkey && _registeredIds.Contains((int)wParam))
+        if (message != WmHotkey || !_registeredIds.Contains((int)wParam))
         {
-            HotkeyPressed?.Invoke(this, (AutoTypeMode)((int)wParam - 1));
-            return 0;
+            return false;
         }
 
-        return DefSubclassProc(hwnd, message, wParam, lParam);
+        HotkeyPressed?.Invoke(this, (AutoTypeMode)((int)wParam - 1));
+        return true;
     }
 }

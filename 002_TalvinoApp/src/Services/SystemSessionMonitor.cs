@@ -13,10 +13,7 @@ public sealed class SystemSessionMonitor
     private const uint WmSessionChange = 0x02B1, WtsSessionLock = 0x7;
     private const uint NotifyForThisSession = 0;
 
-    private delegate nint SubclassProc(nint hwnd, uint message, nint wParam, nint lParam, nuint id, nuint data);
-
-    // Kept in a field so the garbage collector does not free the callback while Windows holds it.
-    private readonly SubclassProc _subclassProc;
+    private readonly WindowSubclass _subclass;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct LastInputInfo
@@ -33,17 +30,9 @@ public sealed class SystemSessionMonitor
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool WTSRegisterSessionNotification(nint hwnd, uint flags);
 
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWindowSubclass(nint hwnd, SubclassProc proc, nuint id, nuint data);
-
-    [DllImport("comctl32.dll")]
-    private static extern nint DefSubclassProc(nint hwnd, uint message, nint wParam, nint lParam);
-
     public SystemSessionMonitor(nint hwnd)
     {
-        _subclassProc = WindowProc;
-        SetWindowSubclass(hwnd, _subclassProc, 2, 0);
+        _subclass = new WindowSubclass(hwnd, 2, OnMessage);
         WTSRegisterSessionNotification(hwnd, NotifyForThisSession);
     }
 
@@ -61,7 +50,8 @@ public sealed class SystemSessionMonitor
             : TimeSpan.Zero;
     }
 
-    private nint WindowProc(nint hwnd, uint message, nint wParam, nint lParam, nuint id, nuint data)
+    /// <summary>Raises the matching event and lets every message go on to the window.</summary>
+    private bool OnMessage(uint message, nint wParam)
     {
         if (message == WmSessionChange && (uint)wParam == WtsSessionLock)
         {
@@ -72,6 +62,6 @@ public sealed class SystemSessionMonitor
             Suspending?.Invoke(this, EventArgs.Empty);
         }
 
-        return DefSubclassProc(hwnd, message, wParam, lParam);
+        return false;
     }
 }
