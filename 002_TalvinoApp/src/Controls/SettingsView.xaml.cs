@@ -39,7 +39,7 @@ public sealed partial class SettingsView : UserControl
     {
         InitializeComponent();
 
-        // The markup uses Code as SelectedValuePath and DisplayName as DisplayMemberPath.
+        // The markup uses Code as SelectedValuePath and NativeName as DisplayMemberPath.
         // LoadSettings therefore selects by language code, and the selection handler receives a
         // code.
         LanguageComboBox.ItemsSource = Strings.SupportedLanguages;
