@@ -55,6 +55,8 @@ public sealed partial class MainWindow : Window
         _isSettingsOpen = false;
         _isAuditOpen = true;
         AuditPanel.ClearError();
+        // The breach-check button gets its start caption before any check has run.
+        AuditPanel.SetBreachCheckState(false);
 
         // The local audit runs only when no summary is cached yet. Later openings reuse the cached
         // summary until the panel asks for a refresh through AuditPanel_RefreshLocalRequested.
@@ -454,6 +456,21 @@ public sealed partial class MainWindow : Window
         SettingsPanel.RefreshTemplates(ViewModel.GetAvailableTemplates());
         RefreshAutoTypeHotkeyRegistration();
     }
+
+    /// <summary>
+    /// The theme is stored and saved like the other settings and applied to the window's root,
+    /// which the dialogs follow through CurrentDialogTheme.
+    /// </summary>
+    private void SettingsPanel_ThemeModeChanged(object? sender, string themeMode)
+    {
+        _appSettings.ThemeMode = themeMode;
+        ApplyThemeMode();
+        _pendingAutoLockSettingsSave = true;
+        _saveSettingsTimer.Start();
+    }
+
+    private void ApplyThemeMode() =>
+        RootGrid.RequestedTheme = _appSettings.ThemeMode switch { "Light" => ElementTheme.Light, "Dark" => ElementTheme.Dark, _ => ElementTheme.Default };
 
     private void SettingsPanel_CloseRequested(object? sender, EventArgs e)
     {

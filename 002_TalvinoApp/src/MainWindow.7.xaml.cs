@@ -92,6 +92,7 @@ namespace Talvino.App
             _appSettings = _settingsService.Load();
             ViewModel.LoadGroupExpandedStates(_appSettings.GroupExpandedStates);
             InitializeComponent();
+            ApplyThemeMode();
             BindViewModel();
             _exportCoordinator = new VaultExportCoordinator(ViewModel, new ExportHostAdapter(this));
             // The idle time is checked every 30 seconds for the auto-lock on idle.
@@ -134,7 +135,7 @@ namespace Talvino.App
             _globalHotkeyService = new GlobalHotkeyService(_hwnd);
             _globalHotkeyService.HotkeyPressed += async (_, mode) => await HandleAutoTypeHotkeyAsync(mode);
             RefreshAutoTypeHotkeyRegistration();
-            _trayIconService = new TrayIconService(DispatcherQueue, RestoreFromTray);
+            _trayIconService = new TrayIconService(DispatcherQueue, RestoreFromTray, async () => await CloseAfterUnsavedChangesAsync());
             _trayIconService.SetVisible(_appSettings.SystemTrayEnabled);
             // Session lock, sleep and minimizing lock the vault, and minimizing hides the window
             // to the tray, as the settings say.
@@ -198,8 +199,27 @@ namespace Talvino.App
             // has already read the args.
             args.Cancel = true;
 
-            // Unsaved changes are saved or discarded first; a cancel, or a save that leaves changes
-            // pending, keeps the cancellation in place, and the window stays open.
+            // With the tray and close to tray on, closing hides the window to the tray as
+            // minimizing does; the tray's exit item closes the app.
+            if (_appSettings.CloseToTray && _appSettings.SystemTrayEnabled)
+            {
+                _appWindow!.Hide();
+                _isHiddenToTray = true;
+                return;
+            }
+
+            await CloseAfterUnsavedChangesAsync();
+        }
+
+        /// <summary>
+        /// Unsaved changes are saved or discarded first, in the window brought back from the tray;
+        /// a cancel, or a save that leaves changes pending, keeps the window open.
+        /// </summary>
+        private async Task CloseAfterUnsavedChangesAsync()
+        {
+            if (ViewModel.HasUnsavedChanges)
+                RestoreFromTray();
+
             if (await EnsureUnsavedChangesHandledAsync())
             {
                 // The flag is set before Close so that, if closing raises Closing again, the
@@ -212,6 +232,7 @@ namespace Talvino.App
         private void Window_Closed(object? sender, WindowEventArgs args)
         {
             _browserBridge?.Dispose();
+            _trayIconService?.SetVisible(false);
         }
 
         private void PasswordEntryGrid_KeyDown(object sender, KeyRoutedEventArgs e)

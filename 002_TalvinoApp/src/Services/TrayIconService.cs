@@ -1,6 +1,7 @@
 /*
  * The notification-area icon (H.NotifyIcon): present while the tray setting is on, with a tooltip
- * that tells whether the vault is locked. A click or the menu's item brings the window back.
+ * that tells whether the vault is locked. A click or the menu's first item brings the window back;
+ * its exit item closes the app.
  */
 using System.Runtime.InteropServices;
 using H.NotifyIcon.Core;
@@ -23,7 +24,7 @@ public sealed class TrayIconService
     [DllImport("user32.dll")]
     private static extern nint LoadIcon(nint instance, nint name);
 
-    public TrayIconService(DispatcherQueue dispatcherQueue, Action restore)
+    public TrayIconService(DispatcherQueue dispatcherQueue, Action restore, Action exit)
     {
         var iconPath = Path.Combine(AppContext.BaseDirectory, "Assets", "talvino.ico");
         var icon = File.Exists(iconPath) ? LoadImage(0, iconPath, ImageIcon, 16, 16, LoadFromFile) : 0;
@@ -31,7 +32,11 @@ public sealed class TrayIconService
         _icon.ToolTip = "Talvino";
         _icon.ContextMenu = new PopupMenu
         {
-            Items = { new PopupMenuItem("Talvino", (_, _) => dispatcherQueue.TryEnqueue(() => restore())) },
+            Items =
+            {
+                new PopupMenuItem("Talvino", (_, _) => dispatcherQueue.TryEnqueue(() => restore())),
+                new PopupMenuItem(Strings.Get("Tray_Exit"), (_, _) => dispatcherQueue.TryEnqueue(() => exit())),
+            },
         };
         _icon.MessageWindow.MouseEventReceived += (_, args) =>
         {
