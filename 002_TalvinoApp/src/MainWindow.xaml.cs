@@ -402,7 +402,7 @@ namespace Talvino.App
                 Icon = new FontIcon { Glyph = "\uE765" }
             };
             // Opens the per-entry auto-type dialog.
-            autoTypeSettingsItem.Click += (_, _) => ShowEntryAutoTypeDialogAsync();
+            autoTypeSettingsItem.Click += (_, _) => ShowEntryAutoTypeSettingsAsync();
             flyout.Items.Add(autoTypeSettingsItem);
         }
 

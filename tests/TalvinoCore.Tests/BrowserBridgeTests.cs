@@ -49,6 +49,17 @@ public class BrowserBridgeTests
 
         var generated = await SendAsync(pipeName, new BrowserBridgeRequest { RequestId = "3", Action = "generate_password", ClientId = "ext-1", SessionToken = "token-1", Length = 24 });
         Assert.Equal(24, generated.Password!.Length);
+        var tooShort = await SendAsync(pipeName, new BrowserBridgeRequest { RequestId = "3b", Action = "generate_password", ClientId = "ext-1", SessionToken = "token-1", Length = 4 });
+        Assert.Equal(8, tooShort.Password!.Length);
+
+        foreach (var password in new[] { "Secret-2!", "Secret-3!" })
+        {
+            var updated = await SendAsync(pipeName, new BrowserBridgeRequest { RequestId = "5", Action = "save_or_update_entry", ClientId = "ext-1", SessionToken = "token-1", EntryId = found.Matches![0].Id, Password = password });
+            Assert.True(updated.Ok);
+        }
+
+        var history = vm.GetAllEntries().Single().PasswordHistory.Select(h => h.Password);
+        Assert.Equal(["Secret-2!", "Secret-1!"], history);
 
         vm.Lock();
         var locked = await SendAsync(pipeName, new BrowserBridgeRequest { RequestId = "4", Action = "get_credentials", ClientId = "ext-1", SessionToken = "token-1", EntryId = found.Matches![0].Id });

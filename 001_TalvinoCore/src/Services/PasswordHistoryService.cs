@@ -7,10 +7,15 @@ namespace Talvino.Core.Services;
 
 public sealed class PasswordHistoryService
 {
+    /// <summary>
+    /// Puts the replaced password first. When the newest item already holds it, as when the
+    /// browser bridge and the next save both record one change, the history stays as it is.
+    /// </summary>
     public void RecordPasswordChange(VaultEntry entry, string previousPassword)
     {
         ArgumentNullException.ThrowIfNull(entry);
         if (string.IsNullOrEmpty(previousPassword)) return;
+        if (entry.PasswordHistory.Count > 0 && string.Equals(entry.PasswordHistory[0].Password, previousPassword, StringComparison.Ordinal)) return;
 
         entry.PasswordHistory.Insert(0, new PasswordHistoryEntry { Password = previousPassword, ChangedAt = DateTimeOffset.UtcNow });
     }

@@ -146,7 +146,7 @@ public sealed class BrowserBridgeService : IDisposable
                 response.Matches = new BrowserUrlMatcherService().FindMatches(request.Url, null, _viewModel.GetAllEntries()).ToList();
                 return response;
             case BrowserBridgeActions.GeneratePassword:
-                response.Password = new PasswordGeneratorService().Generate(request.Length ?? 20);
+                response.Password = _viewModel.GeneratePasswordForBrowser(request.Length ?? 20, true, true, true, true);
                 return response;
             case BrowserBridgeActions.SaveOrUpdateEntry:
                 var saved = await _viewModel.SaveOrUpdateBrowserEntryAsync(request.EntryId, request.Title ?? string.Empty,

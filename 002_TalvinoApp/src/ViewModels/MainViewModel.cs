@@ -4376,7 +4376,7 @@ public sealed class MainViewModel : ObservableObject
         {
             // The old password goes into history only when it differs and is not empty.
             // SaveVaultAsync then compares against the saved password, which still holds the old
-            // value.
+            // value, and RecordPasswordChange does not record that same password twice.
             if (!string.Equals(target.Password, password, StringComparison.Ordinal) && !string.IsNullOrEmpty(target.Password))
             {
                 _passwordHistory.RecordPasswordChange(target, target.Password);
