@@ -1,7 +1,8 @@
 /*
  * Builds the main vault window around a view model, which is either supplied or made by the
  * factory, and ties its named controls to view model properties through bindings created in code.
- * Every binding is one-way or one-time, uses the view model as its source, and turns boolean flags
+ * Every binding uses the view model as its source and is one-way or one-time, but for the
+ * editor's title, username, URL and notes, which write back as the user types; boolean flags turn
  * into Visibility through one shared converter. Closing is gated: the first close request is
  * cancelled while the view model decides, and a flag then lets the repeated close go through.
  * Ctrl+C on the entry grid is passed to the view model to copy the selected password.
@@ -94,12 +95,22 @@ namespace Talvino.App
             InitializeComponent();
             ApplyThemeMode();
             BindViewModel();
+            MultiSelectSummaryPanel.Bind(ViewModel.MultiSelection);
             _exportCoordinator = new VaultExportCoordinator(ViewModel, new ExportHostAdapter(this));
             // The idle time is checked every 30 seconds for the auto-lock on idle.
             var idleLockTimer = DispatcherQueue.CreateTimer();
             idleLockTimer.Interval = TimeSpan.FromSeconds(30);
             idleLockTimer.Tick += IdleLockTimer_Tick;
             idleLockTimer.Start();
+            // The TOTP code and its countdown are refreshed every second while the vault is open.
+            var totpTimer = DispatcherQueue.CreateTimer();
+            totpTimer.Interval = TimeSpan.FromSeconds(1);
+            totpTimer.Tick += (_, _) =>
+            {
+                if (ViewModel.IsUnlocked)
+                    ViewModel.RefreshTotp();
+            };
+            totpTimer.Start();
             // The stored quick-unlock record (PIN and Windows Hello) is read once at start, so
             // the PIN box can unlock.
             DispatcherQueue.TryEnqueue(async () =>
@@ -261,12 +272,12 @@ namespace Talvino.App
             BindVisibility(EditTotpPreviewPanel, "HasValidTotp");
             BindVisibility(ViewTotpPanel, "HasValidTotp");
             BindVisibility(EditUrlFieldPanel, "ShowUrlField");
-            Bind(EditNotesTextBox, TextBox.TextProperty, "SelectedEntry.Notes");
+            EditNotesTextBox.SetBinding(TextBox.TextProperty, TwoWay("SelectedEntry.Notes"));
             // OneTime reads the collection once. Later changes show only if that same collection
             // object reports them; assigning a new collection to the property is not picked up.
             Bind(EditCustomFieldsList, ItemsControl.ItemsSourceProperty, "CustomFieldItems", BindingMode.OneTime);
             Bind(ViewCustomFieldsList, ItemsControl.ItemsSourceProperty, "CustomFieldItems", BindingMode.OneTime);
-            Bind(EditUrlTextBox, TextBox.TextProperty, "SelectedEntry.Url");
+            EditUrlTextBox.SetBinding(TextBox.TextProperty, TwoWay("SelectedEntry.Url"));
             Bind(EditTotpCodeText, TextBlock.TextProperty, "FormattedTotpCode");
             Bind(ViewTotpCodeText, TextBlock.TextProperty, "FormattedTotpCode");
             // ScaleX multiplies the element's rendered width, so a TotpProgress of 0.5 draws the
@@ -283,12 +294,12 @@ namespace Talvino.App
             Bind(ViewPasswordHistoryButton, ToolTipService.ToolTipProperty, "PasswordHistoryHeader");
             BindVisibility(EditPasswordHistoryButton, "HasPasswordHistory");
             BindVisibility(ViewPasswordHistoryButton, "HasPasswordHistory");
-            Bind(EditUsernameTextBox, TextBox.TextProperty, "SelectedEntry.Username");
+            EditUsernameTextBox.SetBinding(TextBox.TextProperty, TwoWay("SelectedEntry.Username"));
             Bind(EditFavoriteButton, ToolTipService.ToolTipProperty, "SelectedEntryFavoriteTooltip");
             Bind(ViewFavoriteButton, ToolTipService.ToolTipProperty, "SelectedEntryFavoriteTooltip");
             Bind(EditFavoriteIcon, FontIcon.GlyphProperty, "SelectedEntryFavoriteGlyph");
             Bind(ViewFavoriteIcon, FontIcon.GlyphProperty, "SelectedEntryFavoriteGlyph");
-            Bind(EditTitleTextBox, TextBox.TextProperty, "SelectedEntry.Title");
+            EditTitleTextBox.SetBinding(TextBox.TextProperty, TwoWay("SelectedEntry.Title"));
             Bind(EditEntryIcon, VaultIconView.IconNameProperty, "SelectedEntryIconName");
             Bind(ViewEntryIcon, VaultIconView.IconNameProperty, "SelectedEntryIconName");
             Bind(EditEntryIcon, VaultIconView.IconColorProperty, "SelectedEntryIconColor");

@@ -91,7 +91,8 @@ public sealed partial class MainWindow : Window
         {
             Source = ViewModel,
             Path = new PropertyPath(path),
-            Mode = BindingMode.TwoWay
+            Mode = BindingMode.TwoWay,
+            UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
         };
     }
 }

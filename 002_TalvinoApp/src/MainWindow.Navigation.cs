@@ -1,7 +1,8 @@
 /*
  * The window's input handlers for the jobs that the other partial files leave without a trigger:
  * unlocking with the master password or the PIN, the sidebar filters, the search box, the entry
- * list with its multi-selection, and the buttons that start and save an edit.
+ * list with its multi-selection and summary panel, and the buttons that start and save an edit.
+ * Each ends by bringing the list, the editor's password box and the right pane in line.
  */
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -18,6 +19,7 @@ public sealed partial class MainWindow
         if (await ViewModel.CreateOrUnlockAsync(MasterPasswordBox.Password))
         {
             MasterPasswordBox.Password = string.Empty;
+            SyncEntryPanes();
         }
     }
 
@@ -34,28 +36,43 @@ public sealed partial class MainWindow
         if (e.Key == VirtualKey.Enter)
         {
             await TryUnlockWithPinAsync();
+            SyncEntryPanes();
         }
     }
 
-    private void AllEntriesButton_Click(object sender, RoutedEventArgs e) => ViewModel.SelectNavFilter(VaultNavFilter.All);
+    private void AllEntriesButton_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.SelectNavFilter(VaultNavFilter.All);
+        SyncEntryPanes();
+    }
 
-    private void FavoritesButton_Click(object sender, RoutedEventArgs e) => ViewModel.SelectNavFilter(VaultNavFilter.Favorites);
+    private void FavoritesButton_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.SelectNavFilter(VaultNavFilter.Favorites);
+        SyncEntryPanes();
+    }
 
     private void CategoryList_ItemClick(object sender, ItemClickEventArgs e)
     {
         if (e.ClickedItem is CategoryItemViewModel category)
         {
             ViewModel.SelectNavFilter(VaultNavFilter.Category, category.Id);
+            SyncEntryPanes();
         }
     }
 
-    private void SearchTextBox_TextChanged(object sender, TextChangedEventArgs e) => ViewModel.SearchQuery = SearchTextBox.Text;
+    private void SearchTextBox_TextChanged(object sender, TextChangedEventArgs e)
+    {
+        ViewModel.SearchQuery = SearchTextBox.Text;
+        SyncEntryPanes();
+    }
 
     private void EntriesListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (EntriesListView.SelectedItem is EntryListItemViewModel item)
         {
             ViewModel.SelectEntryFromList(item.Id);
+            SyncEntryPanes();
         }
     }
 
@@ -77,14 +94,63 @@ public sealed partial class MainWindow
         {
             ViewModel.EnterMultiSelectMode();
         }
+
+        SyncEntryPanes();
     }
 
-    private async void ExportSelectedButton_Click(object sender, RoutedEventArgs e) => await _exportCoordinator!.ExportSelectedEntriesAsync();
+    private async void ExportSelectedButton_Click(object sender, RoutedEventArgs e)
+    {
+        await _exportCoordinator!.ExportSelectedEntriesAsync();
+        SyncEntryPanes();
+    }
 
-    private void EditEntryButton_Click(object sender, RoutedEventArgs e) => ViewModel.BeginEditEntry();
+    private void MultiSelectSummaryPanel_ToggleSelectAllRequested(object? sender, EventArgs e)
+    {
+        ViewModel.ToggleSelectAllVisibleEntries();
+        SyncEntryPanes();
+    }
 
-    private async void SaveEntryButton_Click(object sender, RoutedEventArgs e) => await ViewModel.CommitEditEntryAsync();
+    private void MultiSelectSummaryPanel_ClearSelectionRequested(object? sender, EventArgs e)
+    {
+        ViewModel.ClearMultiSelection();
+        SyncEntryPanes();
+    }
+
+    private void MultiSelectSummaryPanel_ExitRequested(object? sender, EventArgs e)
+    {
+        ViewModel.ExitMultiSelectMode();
+        SyncEntryPanes();
+    }
+
+    private async void MultiSelectSummaryPanel_ExportRequested(object? sender, EventArgs e)
+    {
+        await _exportCoordinator!.ExportSelectedEntriesAsync();
+        SyncEntryPanes();
+    }
+
+    private void EditEntryButton_Click(object sender, RoutedEventArgs e)
+    {
+        ViewModel.BeginEditEntry();
+        SyncEntryPanes();
+    }
+
+    private async void SaveEntryButton_Click(object sender, RoutedEventArgs e)
+    {
+        await ViewModel.CommitEditEntryAsync();
+        SyncEntryPanes();
+    }
 
     private void ViewPasswordRevealButton_Click(object sender, RoutedEventArgs e) =>
         ViewModel.IsPasswordRevealedInView = !ViewModel.IsPasswordRevealedInView;
+
+    /// <summary>
+    /// Ends each of these handlers as the window's own edits end: the list's selection, the
+    /// editor's password box and the right pane follow the view model.
+    /// </summary>
+    private void SyncEntryPanes()
+    {
+        SyncEntriesListSelection();
+        SyncEntryPasswordBox();
+        UpdateRightPaneVisibility();
+    }
 }

@@ -173,6 +173,23 @@ public class MainViewModelJobTests
     }
 
     [Fact]
+    public async Task Selecting_all_visible_entries_toggles_them_and_keeps_hidden_selections()
+    {
+        var vm = await CreateVaultAsync();
+        await AddEntryAsync(vm, "Mail", "Mail-pass-1!");
+        await AddEntryAsync(vm, "Bank", "Bank-pass-2!");
+        vm.EnterMultiSelectMode(vm.SelectedEntry!.Id);
+        vm.SearchQuery = "mail";
+
+        vm.ToggleSelectAllVisibleEntries();
+        Assert.Equal(2, vm.MultiSelection.SelectedCount);
+        vm.ToggleSelectAllVisibleEntries();
+        Assert.Equal(1, vm.MultiSelection.SelectedCount);
+        vm.ClearMultiSelection();
+        Assert.False(vm.MultiSelection.HasSelection);
+    }
+
+    [Fact]
     public async Task The_shareware_limit_stops_an_entry_past_it()
     {
         var vm = await CreateVaultAsync();
