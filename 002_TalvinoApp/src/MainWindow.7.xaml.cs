@@ -96,6 +96,12 @@ namespace Talvino.App
             ApplyThemeMode();
             BindViewModel();
             MultiSelectSummaryPanel.Bind(ViewModel.MultiSelection);
+            // The view model's result messages show in a status line under the panes.
+            RootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var statusMessageBorder = CreateStatusMessageBorder();
+            statusMessageBorder.Padding = new Thickness(12, 4, 12, 4);
+            Grid.SetRow(statusMessageBorder, 3);
+            RootGrid.Children.Add(statusMessageBorder);
             _exportCoordinator = new VaultExportCoordinator(ViewModel, new ExportHostAdapter(this));
             // The idle time is checked every 30 seconds for the auto-lock on idle.
             var idleLockTimer = DispatcherQueue.CreateTimer();
@@ -111,10 +117,12 @@ namespace Talvino.App
                     ViewModel.RefreshTotp();
             };
             totpTimer.Start();
-            // The stored quick-unlock record (PIN and Windows Hello) is read once at start, so
-            // the PIN box can unlock.
+            // The stored quick-unlock record (PIN and Windows Hello) and whether Windows Hello is
+            // available are read once at start, so the PIN box and the Windows Hello button can
+            // unlock.
             DispatcherQueue.TryEnqueue(async () =>
             {
+                _windowsHelloAvailable = await _windowsHelloService.IsAvailableAsync();
                 _quickUnlockData = await _quickUnlockService.LoadProtectedAsync(_windowsHelloService.UnprotectKeyAsync);
                 UpdateUnlockUiMode();
             });

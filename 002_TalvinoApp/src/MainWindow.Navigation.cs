@@ -1,13 +1,15 @@
 /*
  * The window's input handlers for the jobs that the other partial files leave without a trigger:
- * unlocking with the master password or the PIN, the sidebar filters, the search box, the entry
+ * creating the vault or unlocking it with the master password, the PIN or Windows Hello, the sidebar filters, the search box, the entry
  * list with its multi-selection and summary panel, and the buttons that start and save an edit.
  * Each ends by bringing the list, the editor's password box and the right pane in line.
  */
+using System.Security.Cryptography;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Talvino.App.ViewModels;
+using Talvino.Core.Localization;
 using Windows.System;
 
 namespace Talvino.App;
@@ -16,9 +18,11 @@ public sealed partial class MainWindow
 {
     private async void UnlockButton_Click(object sender, RoutedEventArgs e)
     {
-        if (await ViewModel.CreateOrUnlockAsync(MasterPasswordBox.Password))
+        // The confirmation counts only while no vault exists yet, when this creates one.
+        if (await ViewModel.CreateOrUnlockAsync(MasterPasswordBox.Password, ConfirmMasterPasswordBox.Password))
         {
             MasterPasswordBox.Password = string.Empty;
+            ConfirmMasterPasswordBox.Password = string.Empty;
             SyncEntryPanes();
         }
     }
@@ -37,6 +41,50 @@ public sealed partial class MainWindow
         {
             await TryUnlockWithPinAsync();
             SyncEntryPanes();
+        }
+    }
+
+    /// <summary>
+    /// Unwraps the vault key with Windows Hello, whose prompt blocks, on a thread-pool thread and
+    /// opens the vault with it as the PIN unlock does; a cancelled or failed verification leaves
+    /// the vault locked.
+    /// </summary>
+    private async void WindowsHelloUnlockButton_Click(object sender, RoutedEventArgs e)
+    {
+        var protectedKey = _quickUnlockData.WindowsHelloProtectedKeyBase64;
+        if (_isQuickUnlockInProgress || string.IsNullOrEmpty(protectedKey))
+        {
+            return;
+        }
+
+        _isQuickUnlockInProgress = true;
+        byte[]? vaultKey = null;
+        try
+        {
+            try
+            {
+                vaultKey = await Task.Run(() => _windowsHelloService.UnprotectWithWindowsHello(protectedKey));
+            }
+            catch (Exception)
+            {
+                ViewModel.ErrorMessage = Strings.Get("Hello_CancelledOrFailed");
+                return;
+            }
+
+            if (await ViewModel.UnlockWithKeyAsync(vaultKey))
+            {
+                MasterPasswordBox.Password = string.Empty;
+                SyncEntryPanes();
+            }
+        }
+        finally
+        {
+            if (vaultKey is not null)
+            {
+                CryptographicOperations.ZeroMemory(vaultKey);
+            }
+
+            _isQuickUnlockInProgress = false;
         }
     }
 

@@ -572,6 +572,10 @@ namespace Talvino.App
                 _syncingPasswordBox = false;
                 _syncingTotpBox = false;
             }
+
+            // A PIN or Windows Hello set or removed while the vault was open shows on the lock
+            // screen.
+            UpdateUnlockUiMode();
         }
 
         /// <summary>

@@ -72,6 +72,18 @@ public class MainViewModelJobTests
     }
 
     [Fact]
+    public async Task A_new_vault_is_created_only_with_a_matching_confirmation()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _folder);
+        var vm = new MainViewModel();
+
+        Assert.False(await vm.CreateOrUnlockAsync(Master));
+        Assert.False(vm.VaultExists);
+        Assert.True(await vm.CreateOrUnlockAsync(Master, Master));
+        Assert.True(vm.VaultExists);
+    }
+
+    [Fact]
     public async Task A_wrong_master_password_is_refused()
     {
         var vm = await CreateVaultAsync();

@@ -48,15 +48,23 @@ public sealed class WindowsHelloService
     }
 
     /// <summary>Wraps the vault key with the existing Windows Hello key.</summary>
-    public string ProtectKey(byte[] vaultKey, IntPtr hwnd)
+    public string ProtectKey(byte[] vaultKey, IntPtr hwnd) => Wrap(OpenCredential(), vaultKey);
+
+    /// <summary>
+    /// The reverse of CreateAndProtectWithWindowsHello: Windows Hello verifies the user while the
+    /// existing key signs the challenge, and the signature unwraps the vault key. Throws when the
+    /// verification is cancelled or fails, or the wrapped key does not match.
+    /// </summary>
+    public byte[] UnprotectWithWindowsHello(string protectedKeyBase64)
     {
-        var opened = KeyCredentialManager.OpenAsync(CredentialName).AsTask().GetAwaiter().GetResult();
-        if (opened.Status != KeyCredentialStatus.Success)
+        var wrapped = Convert.FromBase64String(protectedKeyBase64);
+        var vaultKey = new byte[wrapped.Length - 28];
+        using (var aes = new AesGcm(SHA256.HashData(Sign(OpenCredential())), 16))
         {
-            throw new InvalidOperationException($"Windows Hello key unavailable: {opened.Status}");
+            aes.Decrypt(wrapped.AsSpan(0, 12), wrapped.AsSpan(28), wrapped.AsSpan(12, 16), vaultKey);
         }
 
-        return Wrap(opened.Credential, vaultKey);
+        return vaultKey;
     }
 
     public void DeleteWindowsHelloKey()
@@ -78,7 +86,18 @@ public sealed class WindowsHelloService
     public Task<byte[]> UnprotectKeyAsync(string data) =>
         Task.FromResult(ProtectedData.Unprotect(Convert.FromBase64String(data), QuickUnlockEntropy, DataProtectionScope.CurrentUser));
 
-    private static string Wrap(KeyCredential credential, byte[] vaultKey)
+    private static KeyCredential OpenCredential()
+    {
+        var opened = KeyCredentialManager.OpenAsync(CredentialName).AsTask().GetAwaiter().GetResult();
+        if (opened.Status != KeyCredentialStatus.Success)
+        {
+            throw new InvalidOperationException($"Windows Hello key unavailable: {opened.Status}");
+        }
+
+        return opened.Credential;
+    }
+
+    private static byte[] Sign(KeyCredential credential)
     {
         var signed = credential.RequestSignAsync(CryptographicBuffer.CreateFromByteArray(Challenge)).AsTask().GetAwaiter().GetResult();
         if (signed.Status != KeyCredentialStatus.Success)
@@ -87,6 +106,13 @@ public sealed class WindowsHelloService
         }
 
         CryptographicBuffer.CopyToByteArray(signed.Result, out var signature);
+        return signature;
+    }
+
+    /// <summary>The wrapped key is the 12-byte nonce, the 16-byte tag and the ciphertext, in base64.</summary>
+    private static string Wrap(KeyCredential credential, byte[] vaultKey)
+    {
+        var signature = Sign(credential);
         var nonce = RandomNumberGenerator.GetBytes(12);
         var tag = new byte[16];
         var ciphertext = new byte[vaultKey.Length];
