@@ -20,6 +20,7 @@ using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
+using Talvino.App.Controls;
 using Talvino.App.Services;
 using Talvino.Core.Services;
 using Talvino.App.ViewModels;
@@ -301,9 +302,8 @@ public sealed partial class MainWindow : Window
                         // The currently chosen icon gets a 2-pixel accent border, and every other
                         // tile gets a 1-pixel secondary border.
                         var isSelected = string.Equals(selectedIcon, iconName, StringComparison.OrdinalIgnoreCase);
-                        // Tag carries the icon name for the tap handler. The same name serves as
-                        // the application resource key whose value is cast to Geometry for the
-                        // glyph.
+                        // Tag carries the icon name for the tap handler. VaultIconView draws the
+                        // name's icon from the icon catalog, as the entry icon picker does.
                         var tile = new Border
                         {
                             Width = 44,
@@ -312,15 +312,11 @@ public sealed partial class MainWindow : Window
                             BorderThickness = new Thickness(isSelected ? 2 : 1),
                             BorderBrush = isSelected ? accentBrush : secondaryTextBrush,
                             Tag = iconName,
-                            Child = new Viewbox
+                            Child = new VaultIconView
                             {
-                                MaxWidth = 22,
-                                MaxHeight = 22,
-                                Child = new PathIcon
-                                {
-                                    Data = (Geometry)Microsoft.UI.Xaml.Application.Current.Resources[iconName],
-                                    Foreground = primaryTextBrush
-                                }
+                                IconName = iconName,
+                                Foreground = primaryTextBrush,
+                                IconSize = 22
                             }
                         };
                         ToolTipService.SetToolTip(tile, iconName);

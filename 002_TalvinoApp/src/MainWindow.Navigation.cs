@@ -1,13 +1,15 @@
 /*
  * The window's input handlers for the jobs that the other partial files leave without a trigger:
  * creating the vault or unlocking it with the master password, the PIN or Windows Hello, the sidebar filters, the search box, the entry
- * list with its multi-selection and summary panel, and the buttons that start and save an edit.
+ * list with its multi-selection and summary panel, the right-click menus of the category and entry
+ * rows and of the favourites filter, and the buttons that start and save an edit.
  * Each ends by bringing the list, the editor's password box and the right pane in line.
  */
 using System.Security.Cryptography;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
+using Talvino.App.Services;
 using Talvino.App.ViewModels;
 using Talvino.Core.Localization;
 using Windows.System;
@@ -187,6 +189,97 @@ public sealed partial class MainWindow
         await ViewModel.CommitEditEntryAsync();
         SyncEntryPanes();
     }
+
+    /// <summary>
+    /// A category row's right-click opens that category's menu: export, icon, rename and delete.
+    /// </summary>
+    private void CategoryRow_ContextRequested(UIElement sender, ContextRequestedEventArgs args)
+    {
+        if (sender is FrameworkElement { DataContext: CategoryItemViewModel category })
+        {
+            ShowContextMenu(VaultContextMenuFactory.CreateCategoryMenu(
+                category,
+                ThenSync(() => ShowCategoryIconPickerAsync(category)),
+                ThenSync(() => RenameCategoryAsync(category)),
+                () => _exportCoordinator!.ExportFolderAsync(category.Id, category.Name),
+                () => ConfirmDeleteCategoryAsync(category)), sender, args);
+        }
+    }
+
+    private async Task RenameCategoryAsync(CategoryItemViewModel category)
+    {
+        var name = await PromptForGroupNameAsync(Strings.Get("Dialog_RenameGroupTitle"), category.Name);
+        if (!string.IsNullOrWhiteSpace(name))
+        {
+            await ViewModel.RenameCategoryAsync(category.Id, name);
+        }
+    }
+
+    private void FavoritesButton_ContextRequested(UIElement sender, ContextRequestedEventArgs args) =>
+        ShowContextMenu(VaultContextMenuFactory.CreateFavoritesMenu(ViewModel.FavoritesCount > 0, _exportCoordinator!.ExportFavoritesAsync), sender, args);
+
+    /// <summary>
+    /// An entry row's right-click opens the multi-select menu while multi-select mode is on, and
+    /// otherwise selects the row and opens the entry menu, whose actions work on the selection.
+    /// </summary>
+    private void EntryRow_ContextRequested(UIElement sender, ContextRequestedEventArgs args)
+    {
+        if (sender is not FrameworkElement { DataContext: EntryListItemViewModel item })
+        {
+            return;
+        }
+
+        if (ViewModel.MultiSelection.IsMultiSelectMode)
+        {
+            ShowContextMenu(VaultContextMenuFactory.CreateMultiSelectEntryMenu(
+                ViewModel.MultiSelection,
+                ThenSync(_exportCoordinator!.ExportSelectedEntriesAsync),
+                () => MultiSelectSummaryPanel_ToggleSelectAllRequested(this, EventArgs.Empty),
+                () => MultiSelectSummaryPanel_ExitRequested(this, EventArgs.Empty)), sender, args);
+            return;
+        }
+
+        ViewModel.SelectEntryFromList(item.Id);
+        SyncEntryPanes();
+        ShowContextMenu(VaultContextMenuFactory.CreateSingleEntryMenu(
+            item,
+            () => CopyUsernameButton_Click(CopyUsernameButton, new RoutedEventArgs()),
+            () => CopyPasswordButton_Click(CopyPasswordButton, new RoutedEventArgs()),
+            () => EntryFavoriteButton_Click(this, new RoutedEventArgs()),
+            () => EditEntryButton_Click(this, new RoutedEventArgs()),
+            () =>
+            {
+                ViewModel.EnterMultiSelectMode(item.Id);
+                SyncEntryPanes();
+            },
+            ExportSelectedEntryQrAsync,
+            async () =>
+            {
+                await PromptAndDeleteSelectedEntryAsync();
+                SyncEntryPanes();
+            }), sender, args);
+    }
+
+    private static void ShowContextMenu(MenuFlyout menu, UIElement target, ContextRequestedEventArgs args)
+    {
+        if (args.TryGetPosition(target, out var point))
+        {
+            menu.ShowAt(target, point);
+        }
+        else
+        {
+            menu.ShowAt((FrameworkElement)target);
+        }
+
+        args.Handled = true;
+    }
+
+    /// <summary>A menu action followed by the resync of the list, password box and right pane.</summary>
+    private Func<Task> ThenSync(Func<Task> action) => async () =>
+    {
+        await action();
+        SyncEntryPanes();
+    };
 
     private void ViewPasswordRevealButton_Click(object sender, RoutedEventArgs e) =>
         ViewModel.IsPasswordRevealedInView = !ViewModel.IsPasswordRevealedInView;

@@ -57,6 +57,25 @@ public class MainViewModelJobTests
     }
 
     [Fact]
+    public async Task Renaming_and_deleting_a_category_are_saved_and_shown_in_the_sidebar()
+    {
+        var vm = await CreateVaultAsync();
+        await vm.AddGroupAsync("Work");
+        await vm.AddGroupAsync("Home");
+        var work = vm.CategoryItems.Single(c => c.Name == "Work");
+
+        await vm.RenameCategoryAsync(work.Id, " Office ");
+        await vm.DeleteCategoryAsync(vm.CategoryItems.Single(c => c.Name == "Home").Id);
+        Assert.Equal(["Office"], vm.CategoryItems.Select(c => c.Name));
+        Assert.False(vm.HasUnsavedChanges);
+        vm.Lock();
+
+        var reopened = new MainViewModel();
+        Assert.True(await reopened.CreateOrUnlockAsync(Master));
+        Assert.Equal(["Office"], reopened.CategoryItems.Select(c => c.Name));
+    }
+
+    [Fact]
     public async Task Discarding_unsaved_changes_on_close_restores_the_saved_vault()
     {
         var vm = await CreateVaultAsync();
