@@ -60,6 +60,7 @@ public sealed partial class MainWindow
         }
 
         _isQuickUnlockInProgress = true;
+        ViewModel.IsBusy = true;
         byte[]? vaultKey = null;
         try
         {
@@ -86,6 +87,7 @@ public sealed partial class MainWindow
                 CryptographicOperations.ZeroMemory(vaultKey);
             }
 
+            ViewModel.IsBusy = false;
             _isQuickUnlockInProgress = false;
         }
     }
