@@ -151,7 +151,10 @@ public sealed partial class MainWindow
         SyncEntryPanes();
     }
 
-    private async void ExportSelectedButton_Click(object sender, RoutedEventArgs e)
+    private async void ExportSelectedButton_Click(object sender, RoutedEventArgs e) => await ExportSelectionAsync();
+
+    /// <summary>Exports the multi-selection; the toolbar, the summary panel and the row menu share it.</summary>
+    private async Task ExportSelectionAsync()
     {
         await _exportCoordinator!.ExportSelectedEntriesAsync();
         SyncEntryPanes();
@@ -175,11 +178,7 @@ public sealed partial class MainWindow
         SyncEntryPanes();
     }
 
-    private async void MultiSelectSummaryPanel_ExportRequested(object? sender, EventArgs e)
-    {
-        await _exportCoordinator!.ExportSelectedEntriesAsync();
-        SyncEntryPanes();
-    }
+    private async void MultiSelectSummaryPanel_ExportRequested(object? sender, EventArgs e) => await ExportSelectionAsync();
 
     private void EditEntryButton_Click(object sender, RoutedEventArgs e)
     {
@@ -236,7 +235,7 @@ public sealed partial class MainWindow
         {
             ShowContextMenu(VaultContextMenuFactory.CreateMultiSelectEntryMenu(
                 ViewModel.MultiSelection,
-                ThenSync(_exportCoordinator!.ExportSelectedEntriesAsync),
+                ExportSelectionAsync,
                 () => MultiSelectSummaryPanel_ToggleSelectAllRequested(this, EventArgs.Empty),
                 () => MultiSelectSummaryPanel_ExitRequested(this, EventArgs.Empty)), sender, args);
             return;

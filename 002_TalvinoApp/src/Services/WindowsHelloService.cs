@@ -18,6 +18,8 @@ public sealed class WindowsHelloService
     private static readonly byte[] Entropy = "Talvino.Settings"u8.ToArray();
     private static readonly byte[] QuickUnlockEntropy = "Talvino.QuickUnlock"u8.ToArray();
     private static readonly byte[] Challenge = "Talvino.WindowsHello.WrapKey"u8.ToArray();
+    private const int NonceSize = 12;
+    private const int TagSize = 16;
 
     public static byte[] ProtectBytes(byte[] data) =>
         ProtectedData.Protect(data, Entropy, DataProtectionScope.CurrentUser);
@@ -58,10 +60,10 @@ public sealed class WindowsHelloService
     public byte[] UnprotectWithWindowsHello(string protectedKeyBase64)
     {
         var wrapped = Convert.FromBase64String(protectedKeyBase64);
-        var vaultKey = new byte[wrapped.Length - 28];
-        using (var aes = new AesGcm(SHA256.HashData(Sign(OpenCredential())), 16))
+        var vaultKey = new byte[wrapped.Length - NonceSize - TagSize];
+        using (var aes = new AesGcm(SHA256.HashData(Sign(OpenCredential())), TagSize))
         {
-            aes.Decrypt(wrapped.AsSpan(0, 12), wrapped.AsSpan(28), wrapped.AsSpan(12, 16), vaultKey);
+            aes.Decrypt(wrapped.AsSpan(0, NonceSize), wrapped.AsSpan(NonceSize + TagSize), wrapped.AsSpan(NonceSize, TagSize), vaultKey);
         }
 
         return vaultKey;
@@ -109,12 +111,12 @@ public sealed class WindowsHelloService
         return signature;
     }
 
-    /// <summary>The wrapped key is the 12-byte nonce, the 16-byte tag and the ciphertext, in base64.</summary>
+    /// <summary>The wrapped key is the nonce, the tag and the ciphertext, in base64.</summary>
     private static string Wrap(KeyCredential credential, byte[] vaultKey)
     {
         var signature = Sign(credential);
-        var nonce = RandomNumberGenerator.GetBytes(12);
-        var tag = new byte[16];
+        var nonce = RandomNumberGenerator.GetBytes(NonceSize);
+        var tag = new byte[TagSize];
         var ciphertext = new byte[vaultKey.Length];
         using (var aes = new AesGcm(SHA256.HashData(signature), tag.Length))
         {
