@@ -60,10 +60,9 @@ public sealed class BrowserBridgeService : IDisposable
 
     private async Task ListenAsync(CancellationToken token)
     {
+        var pipe = CreatePipe();
         while (!token.IsCancellationRequested)
         {
-            var pipe = new NamedPipeServerStream(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
             try
             {
                 await pipe.WaitForConnectionAsync(token);
@@ -74,9 +73,16 @@ public sealed class BrowserBridgeService : IDisposable
                 return;
             }
 
-            _ = ServeAsync(pipe);
+            // The next instance listens before this one is served and closed, so a client never finds none.
+            var served = pipe;
+            pipe = CreatePipe();
+            _ = ServeAsync(served);
         }
     }
+
+    private NamedPipeServerStream CreatePipe() =>
+        new(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
     private async Task ServeAsync(NamedPipeServerStream pipe)
     {
