@@ -93,8 +93,11 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async void DeleteButton_Click(object sender, RoutedEventArgs e) =>
+    private async void DeleteButton_Click(object sender, RoutedEventArgs e)
+    {
         await PromptAndDeleteSelectedEntryAsync();
+        SyncEntryPanes();
+    }
 
     private void TogglePasswordHistoryButton_Click(object sender, RoutedEventArgs e) =>
         ViewModel.TogglePasswordHistoryExpanded();

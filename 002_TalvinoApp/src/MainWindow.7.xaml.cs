@@ -185,6 +185,7 @@ namespace Talvino.App
                     Talvino.Core.Localization.Strings.Get("Dialog_MasterPasswordRequiredTitle"),
                     Talvino.Core.Localization.Strings.Format("Dialog_RepromptCopyPassword", entry.Title)),
                 RestoreFromTray,
+                LockVaultUiImmediate,
                 RunOnUiAsync);
             RefreshBrowserIntegrationRegistration();
             _browserBridge.Start();

@@ -36,7 +36,7 @@ public class BrowserBridgeTests
         Assert.True((await vm.SaveOrUpdateBrowserEntryAsync(null, "Example", "https://example.com", "ann", "Secret-1!")).Success);
 
         var pipeName = "talvino-test-" + Guid.NewGuid().ToString("N");
-        using var bridge = new BrowserBridgeService(vm, _ => throw new InvalidOperationException(), _ => Task.FromResult(false), () => { }, work => work(), pipeName);
+        using var bridge = new BrowserBridgeService(vm, _ => throw new InvalidOperationException(), _ => Task.FromResult(false), () => { }, vm.Lock, work => work(), pipeName);
         bridge.SetPairedClients([new PairedBrowserClient { ClientId = "ext-1", TokenHashHex = BrowserBridgeService.HashToken("token-1") }]);
         bridge.Start();
 
@@ -61,7 +61,7 @@ public class BrowserBridgeTests
         var history = vm.GetAllEntries().Single().PasswordHistory.Select(h => h.Password);
         Assert.Equal(["Secret-2!", "Secret-1!"], history);
 
-        vm.Lock();
+        Assert.True((await SendAsync(pipeName, new BrowserBridgeRequest { RequestId = "6", Action = "lock_vault", ClientId = "ext-1", SessionToken = "token-1" })).Ok);
         var locked = await SendAsync(pipeName, new BrowserBridgeRequest { RequestId = "4", Action = "get_credentials", ClientId = "ext-1", SessionToken = "token-1", EntryId = found.Matches![0].Id });
         Assert.Equal(BrowserBridgeErrors.VaultLocked, locked.ErrorCode);
     }

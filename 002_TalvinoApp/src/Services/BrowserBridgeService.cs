@@ -25,6 +25,7 @@ public sealed class BrowserBridgeService : IDisposable
     private readonly Func<BrowserBridgeRequest, Task<BrowserBridgeResponse>> _pair;
     private readonly Func<VaultEntry, Task<bool>> _confirmReprompt;
     private readonly Action _bringToFront;
+    private readonly Action _lockVault;
     private readonly Func<Func<Task<BrowserBridgeResponse>>, Task<BrowserBridgeResponse>> _runOnUi;
     private readonly string _pipeName;
     private IReadOnlyList<PairedBrowserClient> _pairedClients = [];
@@ -35,6 +36,7 @@ public sealed class BrowserBridgeService : IDisposable
         Func<BrowserBridgeRequest, Task<BrowserBridgeResponse>> pair,
         Func<VaultEntry, Task<bool>> confirmReprompt,
         Action bringToFront,
+        Action lockVault,
         Func<Func<Task<BrowserBridgeResponse>>, Task<BrowserBridgeResponse>> runOnUi,
         string pipeName = DefaultPipeName)
     {
@@ -42,6 +44,7 @@ public sealed class BrowserBridgeService : IDisposable
         _pair = pair;
         _confirmReprompt = confirmReprompt;
         _bringToFront = bringToFront;
+        _lockVault = lockVault;
         _runOnUi = runOnUi;
         _pipeName = pipeName;
     }
@@ -136,7 +139,7 @@ public sealed class BrowserBridgeService : IDisposable
 
         if (request.Action == BrowserBridgeActions.LockVault)
         {
-            _viewModel.Lock();
+            _lockVault();
             return Ok(id, paired);
         }
 
