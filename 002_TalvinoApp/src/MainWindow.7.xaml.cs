@@ -95,6 +95,8 @@ namespace Talvino.App
             InitializeComponent();
             ApplyThemeMode();
             BindViewModel();
+            // A licence activated earlier is read back at start.
+            RefreshLicenseStatus();
             MultiSelectSummaryPanel.Bind(ViewModel.MultiSelection);
             // The view model's result messages show in a status line under the panes.
             RootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
