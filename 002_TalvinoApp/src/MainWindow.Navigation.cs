@@ -24,6 +24,8 @@ public sealed partial class MainWindow
         // The confirmation counts only while no vault exists yet, when this creates one.
         if (await ViewModel.CreateOrUnlockAsync(MasterPasswordBox.Password, ConfirmMasterPasswordBox.Password))
         {
+            // A duress password is not the master password, so it unlocks no quick unlock.
+            _masterPasswordUnlockedSinceStart |= !ViewModel.IsDuressSession;
             MasterPasswordBox.Password = string.Empty;
             ConfirmMasterPasswordBox.Password = string.Empty;
             SyncEntryPanes();

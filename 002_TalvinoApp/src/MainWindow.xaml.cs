@@ -573,8 +573,9 @@ namespace Talvino.App
                 _syncingTotpBox = false;
             }
 
-            // A PIN or Windows Hello set or removed while the vault was open shows on the lock
-            // screen.
+            // The settings and audit panes close, and a PIN or Windows Hello set or removed while
+            // the vault was open shows on the lock screen.
+            UpdateRightPaneVisibility();
             UpdateUnlockUiMode();
         }
 
