@@ -354,6 +354,7 @@ public sealed partial class MainWindow : Window
         if (_isDialogOpen || _sharewareLimitDialogShown)
             return;
 
+        var openLicenseDialog = false;
         _isDialogOpen = true;
         try
         {
@@ -392,14 +393,17 @@ public sealed partial class MainWindow : Window
                 RequestedTheme = CurrentDialogTheme
             };
 
-            var result = await dialog.ShowAsync();
-            if (result == ContentDialogResult.Primary)
-                await OpenLicenseDialogAsync();
+            openLicenseDialog = await dialog.ShowAsync() == ContentDialogResult.Primary;
         }
         finally
         {
             _isDialogOpen = false;
         }
+
+        // The licence dialog opens only once the guard is reset, as OpenLicenseDialogAsync
+        // returns at once while it is set.
+        if (openLicenseDialog)
+            await OpenLicenseDialogAsync();
     }
 
     /// <summary>
@@ -954,13 +958,13 @@ public sealed partial class MainWindow : Window
         {
             var dialog = new TextInputDialog(
                 Strings.Get("Pin_DialogTitle"),
-                Strings.Get("Pin_DialogDescription"),
+                Strings.Format("Pin_DialogDescription", QuickUnlockService.MinPinLength, QuickUnlockService.MaxPinLength),
                 primaryText: Strings.Get("Pin_DialogPrimaryName"),
                 primaryPlaceholder: Strings.Get("Pin_DialogPrimaryPlaceholder"),
                 confirmButtonText: Strings.Get("Common_ToSave"),
                 cancelButtonText: Strings.Get("Common_Cancel"))
             {
-                SecondaryPlaceholder = "Confirmer le code PIN",
+                SecondaryPlaceholder = Strings.Get("Pin_DialogSecondaryPlaceholder"),
                 RequestedTheme = CurrentDialogTheme,
                 XamlRoot = RootGrid.XamlRoot
             };

@@ -97,6 +97,12 @@ namespace Talvino.App
             BindViewModel();
             // A licence activated earlier is read back at start.
             RefreshLicenseStatus();
+            // The banner turns to a warning whenever the entry count reaches the limit.
+            ViewModel.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName == nameof(MainViewModel.IsSharewareLimitReached))
+                    UpdateSharewareBannerSeverity();
+            };
             MultiSelectSummaryPanel.Bind(ViewModel.MultiSelection);
             // The view model's result messages show in a status line under the panes.
             RootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });

@@ -224,6 +224,13 @@ public class MainViewModelJobTests
     public async Task The_shareware_limit_stops_an_entry_past_it()
     {
         var vm = await CreateVaultAsync();
+        // The window turns the banner to a warning when this property is raised.
+        bool? limitReachedWhenRaised = null;
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.IsSharewareLimitReached))
+                limitReachedWhenRaised = vm.IsSharewareLimitReached;
+        };
         for (var i = 0; i < SharewarePolicy.FreeEntryLimit; i++)
         {
             Assert.True(await AddEntryAsync(vm, $"Entry {i}", $"Entry-pass-{i}!"));
@@ -232,5 +239,6 @@ public class MainViewModelJobTests
         Assert.False(await AddEntryAsync(vm, "One too many", "Extra-pass-1!"));
         Assert.Equal(SharewarePolicy.FreeEntryLimit, vm.AllEntriesCount);
         Assert.True(vm.IsSharewareLimitReached);
+        Assert.True(limitReachedWhenRaised);
     }
 }
