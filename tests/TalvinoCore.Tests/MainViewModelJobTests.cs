@@ -149,9 +149,15 @@ public class MainViewModelJobTests
         await AddEntryAsync(vm, "Bank", "Bank-pass-1!");
         var quickUnlock = new QuickUnlockService();
         var protection = quickUnlock.CreatePinProtection("246810", vm.GetActiveKeyCopy()!, CoreJobTests.FastKdf);
+        var path = Path.Combine(_folder, "quick-unlock.dat");
+        await quickUnlock.SaveProtectedAsync(new QuickUnlockData { Pin = protection }, bytes => Task.FromResult<string?>(Convert.ToBase64String(bytes)), path);
+        // A protection that fails keeps the stored record.
+        await Assert.ThrowsAsync<System.Security.Cryptography.CryptographicException>(() =>
+            quickUnlock.SaveProtectedAsync(new QuickUnlockData { Pin = protection }, _ => Task.FromResult<string?>(null), path));
         vm.Lock();
 
-        var result = quickUnlock.TryUnlockWithPin("246810", protection);
+        var stored = await quickUnlock.LoadProtectedAsync(text => Task.FromResult(Convert.FromBase64String(text)), path);
+        var result = quickUnlock.TryUnlockWithPin("246810", stored.Pin!);
         Assert.True(await vm.UnlockWithKeyAsync(result.VaultKey!));
         Assert.Equal(["Bank"], Titles(vm));
     }

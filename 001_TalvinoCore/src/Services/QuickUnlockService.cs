@@ -296,7 +296,9 @@ public sealed class QuickUnlockService
         byte[] jsonBytes = JsonSerializer.SerializeToUtf8Bytes(data, JsonOptions);
         try
         {
-            string? protectedPayload = await protectAsync(jsonBytes).ConfigureAwait(false);
+            // A null payload means protection failed; it throws before any write, so the previous
+            // file stays as it was.
+            string protectedPayload = await protectAsync(jsonBytes).ConfigureAwait(false) ?? throw new CryptographicException();
             // The payload goes to a side file that is then moved over the target, so a failure
             // during the write leaves the previous file as it was.
             string tempPath = targetPath + ".tmp";
