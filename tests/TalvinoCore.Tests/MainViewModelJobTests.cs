@@ -91,6 +91,21 @@ public class MainViewModelJobTests
     }
 
     [Fact]
+    public async Task Cancelling_an_edit_restores_the_entry_in_the_tree_and_favorites()
+    {
+        var vm = await CreateVaultAsync();
+        await AddEntryAsync(vm, "Mail", "Mail-pass-1!");
+        vm.SetEntryFavorite(vm.SelectedEntry!.Id, true);
+        vm.BeginEditEntry();
+        vm.SelectedEntry!.Title = "Changed";
+
+        vm.CancelEditEntry();
+
+        Assert.Equal("Mail", Assert.Single(vm.TreeNodes).Entry!.Title);
+        Assert.Equal("Mail", Assert.Single(vm.FavoriteEntries).Entry!.Title);
+    }
+
+    [Fact]
     public async Task A_new_vault_is_created_only_with_a_matching_confirmation()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _folder);

@@ -1185,9 +1185,9 @@ public sealed class MainViewModel : ObservableObject
             && SelectedEntry is { } current
             && _vaultData is not null)
         {
-            // The restored object replaces the edited one at the same index, so the list rows
-            // rebuilt below point at it. If the entry is no longer in the vault, the edited object
-            // stays as it is.
+            // The restored object replaces the edited one at the same index, so the tree,
+            // favorites and list rows rebuilt below point at it. If the entry is no longer in the
+            // vault, the edited object stays as it is.
             var restored = JsonSerializer.Deserialize<VaultEntry>(_entrySnapshotBeforeEdit, BaselineJsonOptions);
             if (restored is not null)
             {
@@ -1196,6 +1196,7 @@ public sealed class MainViewModel : ObservableObject
                 {
                     _vaultData.Entries[index] = restored;
                     SelectedEntry = restored;
+                    RebuildTree();
                 }
             }
         }
@@ -3399,10 +3400,11 @@ public sealed class MainViewModel : ObservableObject
                 .ThenBy(e => e.Title, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
 
-        var favoriteIds = favorites.Select(e => e.Id).ToHashSet();
+        // Matched by object, so a node still holding an entry object that was replaced is dropped.
+        var favoriteSet = favorites.ToHashSet();
         for (var i = FavoriteEntries.Count - 1; i >= 0; i--)
         {
-            if (FavoriteEntries[i].Entry is not { } entry || !favoriteIds.Contains(entry.Id))
+            if (FavoriteEntries[i].Entry is not { } entry || !favoriteSet.Contains(entry))
             {
                 FavoriteEntries.RemoveAt(i);
             }
