@@ -2,8 +2,9 @@
  * Turns a text box into a shortcut recorder. Focus or a tap starts recording, and while recording
  * every key press is swallowed and built into a combination such as Ctrl+Shift+K. _isRecording
  * decides whether the box shows the stored shortcut or a prompt. _previousHotkey keeps the value
- * from when recording began so that Escape can restore it. Each accepted combination is stored and
- * reported through HotkeyChanged, and RecordingStateChanged reports when recording starts or ends.
+ * from when recording began so that Escape can restore it. Each accepted combination, and a value
+ * that Escape restores, is stored and reported through HotkeyChanged, and RecordingStateChanged
+ * reports when recording starts or ends.
  */
 using System;
 using System.Collections.Generic;
@@ -114,10 +115,17 @@ public sealed partial class HotkeyBox
 
         if (e.Key == VirtualKey.Escape)
         {
+            // A combination already reported during this recording is reported back as reverted.
+            var reverted = !string.Equals(_hotkey, _previousHotkey, StringComparison.Ordinal);
             _hotkey = _previousHotkey;
             _isRecording = false;
             DisplayBox.Text = _hotkey;
             RecordingStateChanged?.Invoke(this, false);
+            if (reverted)
+            {
+                HotkeyChanged?.Invoke(this, _hotkey);
+            }
+
             return;
         }
 
