@@ -130,6 +130,7 @@ public sealed partial class MainWindow : Window
         // Tag holds the same field view model as every other tagged control in the row.
         var hiddenValue = new PasswordBox { Tag = field };
         hiddenValue.SetBinding(UIElement.VisibilityProperty, BindVisibility(field, nameof(CustomFieldItemViewModel.IsHidden)));
+        hiddenValue.SetBinding(PasswordBox.PasswordProperty, BindTo(field, nameof(CustomFieldItemViewModel.Value), BindingMode.TwoWay));
 
         var revealIcon = new FontIcon();
         revealIcon.SetBinding(FontIcon.GlyphProperty, BindTo(field, nameof(CustomFieldItemViewModel.RevealGlyph)));
