@@ -100,8 +100,8 @@ namespace Talvino.App
             // remaining envelopes are handled in one background pass instead of one prompt at a
             // time.
             string? cachedPassword = null;
-            // Envelopes that the background pass could not open with the active key; each gets its
-            // own password prompt after the main loop.
+            // Envelopes that the background pass could open neither with the active key nor with
+            // the cached password; each gets its own password prompt after the main loop.
             var remainingForPrompt = new List<EncryptedVaultEnvelope>();
 
             try
@@ -139,6 +139,7 @@ namespace Talvino.App
                             // index, not the loop variable. Example with 5 envelopes and i = 2:
                             // the message shows 3 of 5, and the pass covers indices 2 to 4.
                             var startIndex = i;
+                            var password = cachedPassword;
                             // Decrypt all remaining envelopes in the background to keep UI responsive.
                             var (sharedDecrypted, needPassword) = await RunWithProgressDialogAsync(
                                 Strings.Get("Progress_DecryptingEntriesTitle"),
@@ -163,10 +164,13 @@ namespace Talvino.App
                                         // guards against a zero count.
                                         progress?.Report(((j + 1) * 100 / Math.Max(envelopes.Count, 1), 100, ""));
                                         var env = envelopes[j];
-                                        // The background pass only tries the active key; any
-                                        // envelope it cannot open is queued for a password prompt.
+                                        // The background pass tries the active key, then the
+                                        // cached password; any envelope neither opens is queued
+                                        // for a password prompt.
                                         if (ViewModel.TryDecryptImportWithActiveKey(env, out var vault) && vault != null)
                                             decrypted.Add(vault);
+                                        else if (ViewModel.TryDecryptImportWithPasswordAsync(env, password).GetAwaiter().GetResult() is { } withPassword)
+                                            decrypted.Add(withPassword);
                                         else
                                             failed.Add(env);
                                     }
