@@ -399,6 +399,22 @@ public sealed partial class MainWindow : Window
                 Content = optionLabel,
             };
             panel.Children.Add(checkBox);
+
+            // The checked note is shown only while the checkbox is ticked.
+            if (!string.IsNullOrWhiteSpace(checkedAdditionalNote))
+            {
+                var checkedNote = new TextBlock
+                {
+                    Text = checkedAdditionalNote,
+                    TextWrapping = TextWrapping.Wrap,
+                    Opacity = 0.75,
+                    FontSize = 12,
+                    Visibility = Visibility.Collapsed,
+                };
+                checkBox.Checked += (_, _) => checkedNote.Visibility = Visibility.Visible;
+                checkBox.Unchecked += (_, _) => checkedNote.Visibility = Visibility.Collapsed;
+                panel.Children.Add(checkedNote);
+            }
         }
 
         var dialog = new ContentDialog
@@ -904,9 +920,10 @@ public sealed partial class MainWindow : Window
         var hwnd = WindowNative.GetWindowHandle(this);
         InitializeWithWindow.Initialize(picker, hwnd);
         picker.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
-        // Blank titles fall back to the unnamed label and other titles are trimmed. Example: title
-        // " Bank " suggests "Talvino-Bank-" followed by today's date as yyyy-MM-dd.
-        var safeTitle = string.IsNullOrWhiteSpace(entry.Title) ? Strings.Get("Common_Unnamed") : entry.Title.Trim();
+        // Blank titles fall back to the unnamed label, other titles are trimmed, and characters that
+        // a file name can't hold become '-'. Example: title " Bank/Web " suggests "Talvino-Bank-Web-"
+        // followed by today's date as yyyy-MM-dd.
+        var safeTitle = SanitizeFileName(string.IsNullOrWhiteSpace(entry.Title) ? Strings.Get("Common_Unnamed") : entry.Title.Trim());
         picker.SuggestedFileName = $"Talvino-{safeTitle}-{DateTime.Now:yyyy-MM-dd}";
         picker.FileTypeChoices.Add(Strings.Get("Dialog_PngImageFilter"), new List<string> { ".png" });
 
