@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window
                     IsChecked = false
                 };
                 // UpdateDeleteConfirmButton runs on every toggle here and on every keystroke
-                // (handler at 243), because the Remove button starts disabled.
+                // (the TextChanged handler below), because the Remove button starts disabled.
                 optionCheckBox.Checked += (_, _) => UpdateDeleteConfirmButton();
                 optionCheckBox.Unchecked += (_, _) => UpdateDeleteConfirmButton();
                 panel.Children.Add(optionCheckBox);
