@@ -923,7 +923,7 @@ public sealed partial class MainWindow : Window
         // Blank titles fall back to the unnamed label, other titles are trimmed, and characters that
         // a file name can't hold become '-'. Example: title " Bank/Web " suggests "Talvino-Bank-Web-"
         // followed by today's date as yyyy-MM-dd.
-        var safeTitle = SanitizeFileName(string.IsNullOrWhiteSpace(entry.Title) ? Strings.Get("Common_Unnamed") : entry.Title.Trim());
+        var safeTitle = SanitizeFileName(string.IsNullOrWhiteSpace(entry.Title) ? Strings.Get("Common_Unnamed") : entry.Title);
         picker.SuggestedFileName = $"Talvino-{safeTitle}-{DateTime.Now:yyyy-MM-dd}";
         picker.FileTypeChoices.Add(Strings.Get("Dialog_PngImageFilter"), new List<string> { ".png" });
 

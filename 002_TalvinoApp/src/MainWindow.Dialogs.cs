@@ -144,7 +144,7 @@ namespace Talvino.App
                             var (sharedDecrypted, needPassword) = await RunWithProgressDialogAsync(
                                 Strings.Get("Progress_DecryptingEntriesTitle"),
                                 Strings.Format("Progress_DecryptingEntriesFormat", startIndex + 1, envelopes.Count),
-                                (progress, cancelToken) => Task.Run(() =>
+                                (progress, cancelToken) => Task.Run(async () =>
                                 {
                                     // Both lists are built off the UI thread and returned as a
                                     // tuple; merging into combinedVault happens back on the UI
@@ -169,7 +169,7 @@ namespace Talvino.App
                                         // for a password prompt.
                                         if (ViewModel.TryDecryptImportWithActiveKey(env, out var vault) && vault != null)
                                             decrypted.Add(vault);
-                                        else if (ViewModel.TryDecryptImportWithPasswordAsync(env, password).GetAwaiter().GetResult() is { } withPassword)
+                                        else if (await ViewModel.TryDecryptImportWithPasswordAsync(env, password) is { } withPassword)
                                             decrypted.Add(withPassword);
                                         else
                                             failed.Add(env);
