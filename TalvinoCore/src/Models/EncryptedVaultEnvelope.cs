@@ -74,7 +74,7 @@ namespace Talvino.Core.Models
         /// <summary>Encrypted master slot payload containing the serialized VaultData JSON.</summary>
         public string Ciphertext { get; set; } = string.Empty;
 
-        /// <summary>Optional secondary unlock slot used by the emergency card workflow.</summary>
+        /// <summary>Optional secondary slot: the duress vault, or a dummy slot of random bytes.</summary>
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public EncryptedVaultSlot? SecondarySlot { get; set; }
     }

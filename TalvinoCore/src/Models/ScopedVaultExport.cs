@@ -1,8 +1,6 @@
 /*
  * Pairs the vault snapshot for an export with its scope, display title and file-name hint.
  */
-using Talvino.Core.Models;
-
 namespace Talvino.Core.Models;
 
 /// <summary>

@@ -7,6 +7,8 @@
  * TryDecodeBinaryEnvelope and TryBase45Decode. Payload length decides both which content is kept
  * and which error-correction level the code uses, through the same thresholds.
  */
+using System.Buffers.Binary;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Talvino.Core.Localization;
 using Talvino.Core.Models;
@@ -18,17 +20,17 @@ using ZXing.Common;
 namespace Talvino.Core.Services;
 
 /// <summary>
-/// Генерация и декодирование QR-пакета записи.
+/// Builds and decodes an entry's QR payload.
 /// </summary>
 public sealed class QrEntryService
 {
     /// <summary>
-    /// Префикс QR-пакета.
+    /// Prefix of a QR payload.
     /// </summary>
     public const string PayloadPrefix = "PWQR:2:";
 
     /// <summary>
-    /// Префикс устаревшего JSON-формата для обратной совместимости.
+    /// Prefix of the legacy JSON format, still read for backward compatibility.
     /// </summary>
     public const string LegacyPayloadPrefix = "PWQR:1:";
 
@@ -55,15 +57,15 @@ public sealed class QrEntryService
     /// <summary>
     /// Payloads longer than this are refused rather than rendered.
     /// </summary>
-    private const int EccLowMaxChars = 4100; // ограничение одного QR-кода для уровня L
+    private const int EccLowMaxChars = 4100; // the capacity of one QR code at level L
 
-    // Защита от декомпрессионных бомб и чрезмерного потребления памяти.
-    private const int MaxDecodeImageBytes = 50 * 1024 * 1024; // 50 МБ (сжатый входной файл)
+    // Guards against decompression bombs and excessive memory use.
+    private const int MaxDecodeImageBytes = 50 * 1024 * 1024; // 50 MB (the compressed input file)
     /// <summary>
     /// Checked from the image header before any pixels are decoded, so an oversized image is
     /// rejected without allocating its bitmap.
     /// </summary>
-    private const long MaxDecodeImagePixels = 64_000_000; // 64 Мп (8К-кадр — с запасом для любых реальных QR)
+    private const long MaxDecodeImagePixels = 64_000_000; // 64 MP (an 8K frame, ample for any real QR code)
 
     /// <summary>
     /// These 45 characters are exactly the QR alphanumeric character set, so the encoded payload,
@@ -77,7 +79,7 @@ public sealed class QrEntryService
     private readonly CryptoService _crypto;
 
     /// <summary>
-    /// Создает экземпляр сервиса QR.
+    /// Creates the QR service.
     /// </summary>
     public QrEntryService(CryptoService? crypto = null)
     {
@@ -86,7 +88,7 @@ public sealed class QrEntryService
     }
 
     /// <summary>
-    /// Шифрует запись в QR-пакет.
+    /// Encrypts an entry into a QR payload.
     /// </summary>
     public string EncryptEntryToPayload(VaultEntry entry, byte[] key, byte[] salt, KdfParameters? kdfParams = null, string? groupName = null, QrExportMode mode = QrExportMode.Full)
     {
@@ -107,7 +109,7 @@ public sealed class QrEntryService
             if (compact.Length <= EccLowMaxChars)
                 return compact;
 
-            throw new InvalidOperationException(Localization.Strings.Get("Qr_PayloadTooLargeWallet"));
+            throw new InvalidOperationException(Strings.Get("Qr_PayloadTooLargeWallet"));
         }
 
         var payload = BuildPayload(entry, key, salt, kdfParams, groupName, includeHistory: true, includeNotes: true, walletCompact: false);
@@ -119,11 +121,11 @@ public sealed class QrEntryService
             return reduced;
 
         // Reached when even the history-free payload is too long; notes are never dropped here.
-        throw new InvalidOperationException(Localization.Strings.Get("Qr_PayloadTooLarge"));
+        throw new InvalidOperationException(Strings.Get("Qr_PayloadTooLarge"));
     }
 
     /// <summary>
-    /// Шифрует запись в QR-пакет по паролю (с генерацией соли и ключа).
+    /// Encrypts an entry into a QR payload under a password, generating the salt and key.
     /// </summary>
     public string EncryptEntryToPayloadWithPassword(VaultEntry entry, string password, KdfParameters? kdfParams = null, string? groupName = null, QrExportMode mode = QrExportMode.Full)
     {
@@ -145,12 +147,12 @@ public sealed class QrEntryService
         {
             // Runs even if encryption throws, so the derived key never outlives this call in this
             // array.
-            System.Security.Cryptography.CryptographicOperations.ZeroMemory(key);
+            CryptographicOperations.ZeroMemory(key);
         }
     }
 
     /// <summary>
-    /// Генерирует PNG QR-кода из payload.
+    /// Renders a payload as a QR code PNG.
     /// </summary>
     public byte[] GenerateQrPng(string payload, int pixelsPerModule = 8)
     {
@@ -214,7 +216,7 @@ public sealed class QrEntryService
             IsAntialias = false
         };
 
-        // Фон QR-кода (белый — принципиально для корректного сканирования)
+        // The QR code's background; it must be white for the code to scan.
         canvas.DrawRect(x, y, size, size, whitePaint);
 
         // Modules are square and scaled to fit the requested size; for example, 270 points across
@@ -247,7 +249,7 @@ public sealed class QrEntryService
     }
 
     /// <summary>
-    /// Создает PDF-документ с QR-кодом выбранной записи по формату A4.
+    /// Creates an A4 PDF document with the selected entry's QR code.
     /// </summary>
     public byte[] GenerateEntryPdf(string payload, string title, string? username = null, DateTimeOffset? exportedAt = null)
     {
@@ -353,7 +355,7 @@ public sealed class QrEntryService
     }
 
     /// <summary>
-    /// Создает многостраничный PDF с QR-кодами записей выбранной группы.
+    /// Creates a multi-page PDF with the QR codes of the selected group's entries.
     /// </summary>
     public byte[] GenerateVaultQrPdf(IReadOnlyList<QrPdfEntryItem> items, DateTimeOffset? exportedAt = null, bool includePublicMetadata = true)
     {
@@ -402,8 +404,8 @@ public sealed class QrEntryService
         using var regularTypeface = SKTypeface.FromFamilyName("Arial", SKFontStyle.Normal) ?? SKTypeface.Default;
         using var boldTypeface = SKTypeface.FromFamilyName("Arial", SKFontStyle.Bold) ?? SKTypeface.Default;
 
-        // Шрифты строятся 1 раз на документ и переиспользуются на всех страницах:
-        // пересоздание на каждой странице — десятки избыточных аллокаций native-объектов.
+        // Fonts are built once per document and reused on every page; building them per page would
+        // make dozens of needless native allocations.
         using var headerFont = new SKFont(boldTypeface, 10.5f, 1, 0);
         using var subFont = new SKFont(regularTypeface, 9.5f, 1, 0);
         using var cardTitleFont = new SKFont(boldTypeface, 10.5f, 1, 0);
@@ -501,7 +503,7 @@ public sealed class QrEntryService
     }
 
     /// <summary>
-    /// Пробует парсить отсканированный текст в зашифрованный envelope.
+    /// Tries to parse scanned text into an encrypted envelope.
     /// </summary>
     public bool TryParsePayload(string qrText, out EncryptedVaultEnvelope? envelope)
     {
@@ -545,7 +547,7 @@ public sealed class QrEntryService
     }
 
     /// <summary>
-    /// Декодирует QR-коды из PNG/JPG изображения.
+    /// Decodes the QR codes in a PNG or JPG image.
     /// </summary>
     public IReadOnlyList<string> DecodeQrTextsFromImage(byte[] imageBytes)
     {
@@ -602,7 +604,7 @@ public sealed class QrEntryService
     }
 
     /// <summary>
-    /// Пытается декодировать PNG/JPG и вернуть список валидных envelopes.
+    /// Tries to decode a PNG or JPG image and returns the valid envelopes in it.
     /// </summary>
     public IReadOnlyList<EncryptedVaultEnvelope> DecodeEnvelopesFromImage(byte[] imageBytes)
     {
@@ -714,9 +716,9 @@ public sealed class QrEntryService
 
         var binary = new byte[1 + 4 + 2 + 1 + 1 + 1 + 1 + salt.Length + nonce.Length + tag.Length + ciphertext.Length];
         binary[0] = BinaryFormatVersion;
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(binary.AsSpan(1, 4), envelope.KdfParams.MemorySizeKb);
+        BinaryPrimitives.WriteInt32BigEndian(binary.AsSpan(1, 4), envelope.KdfParams.MemorySizeKb);
         // Iterations and parallelism are clamped to fit their 2-byte and 1-byte fields.
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt16BigEndian(binary.AsSpan(5, 2), (ushort)Math.Clamp(envelope.KdfParams.Iterations, 1, ushort.MaxValue));
+        BinaryPrimitives.WriteUInt16BigEndian(binary.AsSpan(5, 2), (ushort)Math.Clamp(envelope.KdfParams.Iterations, 1, ushort.MaxValue));
         binary[7] = (byte)Math.Clamp(envelope.KdfParams.DegreeOfParallelism, 1, byte.MaxValue);
         binary[8] = (byte)salt.Length;
         binary[9] = (byte)nonce.Length;
@@ -747,8 +749,8 @@ public sealed class QrEntryService
         if (binary.Length < 11 || binary[0] != BinaryFormatVersion)
             return false;
 
-        var memoryKb = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(binary.AsSpan(1, 4));
-        var iterations = System.Buffers.Binary.BinaryPrimitives.ReadUInt16BigEndian(binary.AsSpan(5, 2));
+        var memoryKb = BinaryPrimitives.ReadInt32BigEndian(binary.AsSpan(1, 4));
+        var iterations = BinaryPrimitives.ReadUInt16BigEndian(binary.AsSpan(5, 2));
         var parallelism = binary[7];
         var saltLen = binary[8];
         var nonceLen = binary[9];
@@ -887,7 +889,7 @@ public sealed class QrEntryService
     }
 
     /// <summary>
-    /// Обрезает текст с многоточием, чтобы он уместился в заданную ширину.
+    /// Cuts text with an ellipsis so that it fits the given width.
     /// </summary>
     private static string TruncateToFit(string text, SKFont font, float maxWidth)
     {

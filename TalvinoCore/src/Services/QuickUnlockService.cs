@@ -12,6 +12,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Talvino.Core.Localization;
 using Talvino.Core.Models;
 
 namespace Talvino.Core.Services;
@@ -68,7 +69,7 @@ public sealed class QuickUnlockService
         // checked.
         if (string.IsNullOrWhiteSpace(pin))
         {
-            validationError = Talvino.Core.Localization.Strings.Get("Pin_EnterPin");
+            validationError = Strings.Get("Pin_EnterPin");
             return false;
         }
 
@@ -76,7 +77,7 @@ public sealed class QuickUnlockService
         // fails.
         if (pin.Length < MinPinLength || pin.Length > MaxPinLength)
         {
-            validationError = Talvino.Core.Localization.Strings.Format("Pin_LengthRange", MinPinLength, MaxPinLength);
+            validationError = Strings.Format("Pin_LengthRange", MinPinLength, MaxPinLength);
             return false;
         }
 
@@ -94,7 +95,7 @@ public sealed class QuickUnlockService
         ArgumentNullException.ThrowIfNull(vaultKey);
         // Only a 32-byte key is accepted; GCM ciphertext has the same length as its plaintext, so
         // the ciphertext buffer below is sized from it.
-        if (vaultKey.Length != 32)
+        if (vaultKey.Length != CryptoService.KeySize)
         {
             throw new ArgumentException("Vault key must be 32 bytes.", nameof(vaultKey));
         }
@@ -148,7 +149,7 @@ public sealed class QuickUnlockService
                 Success = false,
                 RemainingAttempts = 0,
                 WipedDueToMaxAttempts = true,
-                ErrorMessage = Talvino.Core.Localization.Strings.Get("Pin_MaxAttemptsExceeded")
+                ErrorMessage = Strings.Get("Pin_MaxAttemptsExceeded")
             };
         }
 
@@ -160,7 +161,7 @@ public sealed class QuickUnlockService
             {
                 Success = false,
                 RemainingAttempts = Math.Max(0, MaxPinAttempts - data.FailedAttempts),
-                ErrorMessage = Talvino.Core.Localization.Strings.Get("Pin_EnterPin")
+                ErrorMessage = Strings.Get("Pin_EnterPin")
             };
         }
 
@@ -201,8 +202,8 @@ public sealed class QuickUnlockService
                 RemainingAttempts = remaining,
                 WipedDueToMaxAttempts = wiped,
                 ErrorMessage = wiped
-                    ? Talvino.Core.Localization.Strings.Get("Pin_WipedUseMasterPassword")
-                    : Talvino.Core.Localization.Strings.Format("Pin_InvalidRemaining", remaining)
+                    ? Strings.Get("Pin_WipedUseMasterPassword")
+                    : Strings.Format("Pin_InvalidRemaining", remaining)
             };
         }
         catch (FormatException)
@@ -214,7 +215,7 @@ public sealed class QuickUnlockService
                 Success = false,
                 RemainingAttempts = 0,
                 WipedDueToMaxAttempts = true,
-                ErrorMessage = Talvino.Core.Localization.Strings.Get("Pin_CorruptedData")
+                ErrorMessage = Strings.Get("Pin_CorruptedData")
             };
         }
         finally
@@ -228,7 +229,7 @@ public sealed class QuickUnlockService
         }
     }
 
-    internal QuickUnlockData Load(string path = null)
+    internal QuickUnlockData Load(string? path = null)
     {
         string targetPath = path ?? GetDefaultPath();
         // A missing, unreadable or unparsable file, or a JSON null, yields empty settings rather
@@ -249,7 +250,7 @@ public sealed class QuickUnlockService
         }
     }
 
-    internal void Save(QuickUnlockData data, string path = null)
+    internal void Save(QuickUnlockData data, string? path = null)
     {
         ArgumentNullException.ThrowIfNull(data);
         string targetPath = path ?? GetDefaultPath();
