@@ -80,8 +80,8 @@ public sealed partial class MainWindow : Window {
             Visibility = Visibility.Collapsed
         };
 
-        // The fields the preview lists, as in ViewQrView: login, password, URL, TOTP secret and the
-        // named custom fields; secrets are masked.
+        // The fields the preview lists, as in PreviewEntriesMenuItem_Click: login, password, URL, TOTP
+        // secret and the named custom fields; secrets are masked.
         static IEnumerable<(string Label, string Value, bool IsMasked)> QrFields(VaultEntry entry) {
             (string, string?, bool)[] main = [
                 (CoreStrings.Get("QrPreview_UsernameLabel"), entry.Username, false),

@@ -230,7 +230,7 @@ public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window, globa
     /// are none. The list reference is read once, so paging uses the list as it was when the dialog
     /// opened.
     /// </summary>
-    private async void ViewQrView(object sender, RoutedEventArgs e)
+    private async void PreviewEntriesMenuItem_Click(object sender, RoutedEventArgs e)
     {
         IReadOnlyList<VaultEntry> entries = ViewModel.GetAllEntries();
         if (entries.Count == 0)
