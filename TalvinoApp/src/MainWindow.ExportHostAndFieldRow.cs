@@ -92,11 +92,10 @@ public sealed partial class MainWindow : Window
             => _owner.ConfirmMasterPasswordAsync(title, message);
 
         /// <summary>
-        /// Adds a fixed 4 as the fourth argument to the window's overload, which the interface does
-        /// not expose.
+        /// The notice closes after the window's default time, which the interface does not expose.
         /// </summary>
         public void ShowNotification(string message, InfoBarSeverity severity, string title = "")
-            => _owner.ShowNotification(message, severity, title, 4);
+            => _owner.ShowNotification(message, severity, title);
 
         public Task ShowInfoDialogAsync(string title, string message)
             => _owner.ShowInfoDialogAsync(title, message);

@@ -138,7 +138,7 @@ public sealed class MainViewModel : ObservableObject
     private string _rawTotpCode = string.Empty;
     private string _formattedTotpCode = string.Empty;
     private int _totpRemainingSeconds;
-    private int _totpPeriodSeconds = 30;
+    private int _totpPeriodSeconds = TotpService.DefaultPeriodSeconds;
     private double _totpProgress;
     private bool _isFavoritesExpanded;
 
