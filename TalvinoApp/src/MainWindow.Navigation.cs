@@ -1,10 +1,9 @@
 /*
- * The window's input handlers for the jobs that the other partial files leave without a trigger:
- * creating the vault or unlocking it with the master password, the PIN or Windows Hello, the
- * sidebar filters, the search box, the entry list with its multi-selection and summary panel, the
- * right-click menus of the category and entry rows and of the favourites filter, and the buttons
- * that start and save an edit. Each ends by bringing the list, the editor's password box and the
- * right pane in line.
+ * The window's input handlers for creating the vault or unlocking it with the master password, the
+ * PIN or Windows Hello, the sidebar filters, the search box, the entry list with its
+ * multi-selection and summary panel, the right-click menus of the category and entry rows and of
+ * the favourites filter, and the buttons that start and save an edit. Each ends by bringing the
+ * list, the editor's password box and the right pane in line.
  */
 using System.Security.Cryptography;
 using Microsoft.UI.Xaml;
