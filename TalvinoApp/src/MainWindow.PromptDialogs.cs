@@ -303,7 +303,7 @@ public sealed partial class MainWindow : Window
         {
             var pinBox = new PasswordBox
             {
-                Header = Strings.Format("PinConfig_NewHeaderFormat", 6, 32),
+                Header = Strings.Format("PinConfig_NewHeaderFormat", QuickUnlockService.MinPinLength, QuickUnlockService.MaxPinLength),
                 PlaceholderText = Strings.Get("PinConfig_EnterPinPlaceholder")
             };
             var repeatBox = new PasswordBox

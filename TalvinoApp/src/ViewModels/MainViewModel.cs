@@ -623,7 +623,7 @@ public sealed class MainViewModel : ObservableObject
             FormattedTotpCode = string.Empty;
             TotpRemainingSeconds = 0;
             TotpProgress = 0;
-            TotpPeriodSeconds = 30;
+            TotpPeriodSeconds = TotpService.DefaultPeriodSeconds;
             return;
         }
 
@@ -645,7 +645,7 @@ public sealed class MainViewModel : ObservableObject
         FormattedTotpCode = string.Empty;
         TotpRemainingSeconds = 0;
         TotpProgress = 0;
-        TotpPeriodSeconds = 30;
+        TotpPeriodSeconds = TotpService.DefaultPeriodSeconds;
     }
 
     private static string FormatTotpCode(string code)
@@ -4214,7 +4214,7 @@ public sealed class MainViewModel : ObservableObject
             () => _auditService.RunLocalAudit(
                 snapshotEntries,
                 cachedBreaches,
-                reuseWindowDays: 365,
+                reuseWindowDays: PasswordAuditService.OldAfterDays,
                 breachCheckedAt: breachCheckAt),
             token);
 
