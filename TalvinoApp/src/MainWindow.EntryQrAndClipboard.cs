@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Does nothing while the vault is locked or when no entry is selected.
     /// </summary>
-    private async System.Threading.Tasks.Task ShowSelectedEntryQrAsync()
+    private async Task ShowSelectedEntryQrAsync()
     {
         if (!ViewModel.IsUnlocked || ViewModel.SelectedEntry is null)
         {
@@ -315,7 +315,7 @@ public sealed partial class MainWindow : Window
     /// or the user discarded them. Returns false on Cancel, when changes remain after saving, or
     /// when a prompt is already open.
     /// </summary>
-    private async System.Threading.Tasks.Task<bool> ConfirmActionIfHasUnsavedChangesAsync()
+    private async Task<bool> ConfirmActionIfHasUnsavedChangesAsync()
     {
         if (!ViewModel.HasUnsavedChanges)
         {

@@ -111,10 +111,9 @@ public sealed class VaultExportCoordinator
         if (options is null)
             return false;
 
-        var now = DateTime.Now;
         // The local date is appended to the base name: a base of Work gives Work-yyyy-MM-dd for an
         // encrypted export or Work-qr-yyyy-MM-dd for a PDF.
-        var dateStr = now.ToString("yyyy-MM-dd");
+        var dateStr = DateTime.Now.ToString("yyyy-MM-dd");
         var picker = new FileSavePicker
         {
             SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
@@ -125,11 +124,11 @@ public sealed class VaultExportCoordinator
         if (options.ExportAsQrPdf)
             picker.FileTypeChoices.Add(
                 Strings.Get("FileType_QrPdf"),
-                new System.Collections.Generic.List<string> { ".pdf" });
+                new List<string> { ".pdf" });
         else
             picker.FileTypeChoices.Add(
                 Strings.Get("FileType_EncryptedExport"),
-                new System.Collections.Generic.List<string> { ".pzwx" });
+                new List<string> { ".pzwx" });
         // Desktop WinUI 3 pickers need an owner window handle before they are shown.
         InitializeWithWindow.Initialize(picker, _host.WindowHandle);
 
