@@ -16,6 +16,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Talvino.App.Helpers;
 using Talvino.App.ViewModels;
+using Talvino.Core.Localization;
 using Talvino.Core.Models;
 using Talvino.Core.Services;
 using Microsoft.UI.Text;
@@ -28,8 +29,6 @@ using Windows.Security.Credentials.UI;
 using Windows.Storage;
 using Windows.System;
 using WinRT.Interop;
-using CoreStrings = Talvino.Core.Localization.Strings;
-using Command = CommunityToolkit.Mvvm.Input.RelayCommand;
 
 namespace Talvino.App;
 
@@ -54,13 +53,13 @@ public sealed partial class MainWindow : Window {
         navGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         navGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var prevButton = new Button { Content = CoreStrings.Get("QrPreview_PrevButton") };
+        var prevButton = new Button { Content = Strings.Get("QrPreview_PrevButton") };
         var indexText = new TextBlock {
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Center,
             Opacity = 0.8
         };
-        var nextButton = new Button { Content = CoreStrings.Get("QrPreview_NextButton") };
+        var nextButton = new Button { Content = Strings.Get("QrPreview_NextButton") };
         Grid.SetColumn(prevButton, 0);
         Grid.SetColumn(indexText, 1);
         Grid.SetColumn(nextButton, 2);
@@ -84,10 +83,10 @@ public sealed partial class MainWindow : Window {
         // secret and the named custom fields; secrets are masked.
         static IEnumerable<(string Label, string Value, bool IsMasked)> QrFields(VaultEntry entry) {
             (string, string?, bool)[] main = [
-                (CoreStrings.Get("QrPreview_UsernameLabel"), entry.Username, false),
-                (CoreStrings.Get("Entry_Password"), entry.Password, true),
-                (CoreStrings.Get("Entry_Url"), entry.Url, false),
-                (CoreStrings.Get("QrPreview_TotpSecretLabel"), entry.TotpSecret, true)];
+                (Strings.Get("QrPreview_UsernameLabel"), entry.Username, false),
+                (Strings.Get("Entry_Password"), entry.Password, true),
+                (Strings.Get("Entry_Url"), entry.Url, false),
+                (Strings.Get("QrPreview_TotpSecretLabel"), entry.TotpSecret, true)];
             foreach (var (label, value, masked) in main.Concat(entry.CustomFields.Select(f => (f.Name, (string?)f.Value, f.IsHidden)))) {
                 if (!string.IsNullOrWhiteSpace(label) && !string.IsNullOrEmpty(value))
                     yield return (label, value, masked);
@@ -102,7 +101,7 @@ public sealed partial class MainWindow : Window {
             titleValue.Text = entry.Title;
             // The index is shown 1-based. For example, `currentIndex` 0 with 3 entries passes 1
             // and 3 to the format string.
-            indexText.Text = CoreStrings.Format("QrPreview_IndexFormat", currentIndex + 1, entries.Count);
+            indexText.Text = Strings.Format("QrPreview_IndexFormat", currentIndex + 1, entries.Count);
 
             fieldsPanel.Children.Clear();
             foreach (var field in QrFields(entry)) {
@@ -133,13 +132,13 @@ public sealed partial class MainWindow : Window {
                     // every reveal button toggles only its own value text.
                     bool isRevealed = false;
                     var revealButton = new Button {
-                        Content = CoreStrings.Get("QrPreview_RevealButton"),
+                        Content = Strings.Get("QrPreview_RevealButton"),
                         Margin = new Thickness(0, 4, 0, 0)
                     };
                     revealButton.Click += (_, _) => {
                         isRevealed = !isRevealed;
                         valueText.Text = isRevealed ? rawValue : displayValue;
-                        revealButton.Content = isRevealed ? CoreStrings.Get("QrPreview_HideButton") : CoreStrings.Get("QrPreview_RevealButton");
+                        revealButton.Content = isRevealed ? Strings.Get("QrPreview_HideButton") : Strings.Get("QrPreview_RevealButton");
                     };
                     fieldLayout.Children.Add(revealButton);
                 }
@@ -187,11 +186,11 @@ public sealed partial class MainWindow : Window {
         // of adding the entries.
         var dialog = new ContentDialog {
             Title = entries.Count == 1
-                ? CoreStrings.Get("QrPreview_SingleTitle")
-                : CoreStrings.Format("QrPreview_MultiTitleFormat", entries.Count),
+                ? Strings.Get("QrPreview_SingleTitle")
+                : Strings.Format("QrPreview_MultiTitleFormat", entries.Count),
             Content = contentPanel,
-            PrimaryButtonText = CoreStrings.Get("QrPreview_AddToVaultButton"),
-            CloseButtonText = CoreStrings.Get("Common_Close"),
+            PrimaryButtonText = Strings.Get("QrPreview_AddToVaultButton"),
+            CloseButtonText = Strings.Get("Common_Close"),
             DefaultButton = ContentDialogButton.Close,
             XamlRoot = Content.XamlRoot,
             RequestedTheme = CurrentDialogTheme
@@ -211,25 +210,25 @@ public sealed partial class MainWindow : Window {
 
         var panel = new StackPanel { Spacing = 10, MinWidth = 400 };
         var nameBox = new TextBox {
-            Header = CoreStrings.Get("TemplateEditor_NameHeader"),
-            PlaceholderText = CoreStrings.Get("TemplateEditor_NamePlaceholder"),
+            Header = Strings.Get("TemplateEditor_NameHeader"),
+            PlaceholderText = Strings.Get("TemplateEditor_NamePlaceholder"),
             Text = template.Name,
         };
         panel.Children.Add(nameBox);
 
-        panel.Children.Add(new TextBlock { Text = CoreStrings.Get("TemplateEditor_VisibleStandardFields"), FontSize = 12, FontWeight = FontWeights.SemiBold });
+        panel.Children.Add(new TextBlock { Text = Strings.Get("TemplateEditor_VisibleStandardFields"), FontSize = 12, FontWeight = FontWeights.SemiBold });
         var fieldsRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
-        var usernameCheck = new CheckBox { Content = CoreStrings.Get("TemplateEditor_FieldUsername"), IsChecked = template.ShowUsername, MinWidth = 0 };
-        var passwordCheck = new CheckBox { Content = CoreStrings.Get("Entry_Password"), IsChecked = template.ShowPassword, MinWidth = 0 };
-        var urlCheck = new CheckBox { Content = CoreStrings.Get("Entry_Url"), IsChecked = template.ShowUrl, MinWidth = 0 };
-        var totpCheck = new CheckBox { Content = CoreStrings.Get("Entry_TwoFactorShort"), IsChecked = template.ShowTotp, MinWidth = 0 };
+        var usernameCheck = new CheckBox { Content = Strings.Get("TemplateEditor_FieldUsername"), IsChecked = template.ShowUsername, MinWidth = 0 };
+        var passwordCheck = new CheckBox { Content = Strings.Get("Entry_Password"), IsChecked = template.ShowPassword, MinWidth = 0 };
+        var urlCheck = new CheckBox { Content = Strings.Get("Entry_Url"), IsChecked = template.ShowUrl, MinWidth = 0 };
+        var totpCheck = new CheckBox { Content = Strings.Get("Entry_TwoFactorShort"), IsChecked = template.ShowTotp, MinWidth = 0 };
         fieldsRow.Children.Add(usernameCheck);
         fieldsRow.Children.Add(passwordCheck);
         fieldsRow.Children.Add(urlCheck);
         fieldsRow.Children.Add(totpCheck);
         panel.Children.Add(fieldsRow);
 
-        panel.Children.Add(new TextBlock { Text = CoreStrings.Get("TemplateEditor_ExtraFieldsHeader"), FontSize = 12, FontWeight = FontWeights.SemiBold });
+        panel.Children.Add(new TextBlock { Text = Strings.Get("TemplateEditor_ExtraFieldsHeader"), FontSize = 12, FontWeight = FontWeights.SemiBold });
         var fieldsPanel = new StackPanel { Spacing = 6 };
         // This list tracks the name box and hidden box of every row in `fieldsPanel`, in display
         // order. It is the only source read when the dialog closes. The remove handler keeps it in
@@ -244,7 +243,7 @@ public sealed partial class MainWindow : Window {
 
         panel.Children.Add(new ScrollViewer { Content = fieldsPanel, MaxHeight = 200 });
 
-        var addFieldButton = new Button { Content = CoreStrings.Get("TemplateEditor_AddFieldButton"), HorizontalAlignment = HorizontalAlignment.Left };
+        var addFieldButton = new Button { Content = Strings.Get("TemplateEditor_AddFieldButton"), HorizontalAlignment = HorizontalAlignment.Left };
         addFieldButton.Click += (_, _) => {
             // Rows added through the button start with the hidden box checked.
             AddFieldRow(string.Empty, isHidden: true);
@@ -252,10 +251,10 @@ public sealed partial class MainWindow : Window {
         panel.Children.Add(addFieldButton);
 
         var dialog = new ContentDialog {
-            Title = existing is null ? CoreStrings.Get("Settings_NewTemplate") : CoreStrings.Get("Settings_EditTemplateTooltip"),
+            Title = existing is null ? Strings.Get("Settings_NewTemplate") : Strings.Get("Settings_EditTemplateTooltip"),
             Content = panel,
-            PrimaryButtonText = CoreStrings.Get("Common_Save"),
-            CloseButtonText = CoreStrings.Get("Common_Cancel"),
+            PrimaryButtonText = Strings.Get("Common_Save"),
+            CloseButtonText = Strings.Get("Common_Cancel"),
             DefaultButton = ContentDialogButton.Primary,
             XamlRoot = RootGrid.XamlRoot,
             RequestedTheme = CurrentDialogTheme
@@ -301,19 +300,19 @@ public sealed partial class MainWindow : Window {
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var nameTextBox = new TextBox {
-                PlaceholderText = CoreStrings.Get("TemplateEditor_FieldNamePlaceholder"),
+                PlaceholderText = Strings.Get("TemplateEditor_FieldNamePlaceholder"),
                 Text = name
             };
             Grid.SetColumn(nameTextBox, 0);
 
             var hiddenCheck = new CheckBox {
-                Content = CoreStrings.Get("TemplateEditor_FieldHiddenCheckbox"),
+                Content = Strings.Get("TemplateEditor_FieldHiddenCheckbox"),
                 IsChecked = isHidden
             };
             Grid.SetColumn(hiddenCheck, 1);
 
             var removeButton = new Button {
-                Content = CoreStrings.Get("TemplateEditor_RemoveFieldButton")
+                Content = Strings.Get("TemplateEditor_RemoveFieldButton")
             };
             Grid.SetColumn(removeButton, 2);
             removeButton.Click += (_, _) => {
@@ -341,7 +340,7 @@ public sealed partial class MainWindow : Window {
         {
             // A cancelled or failed confirmation returns without changing anything, so the value
             // stays hidden.
-            if (custom.IsHidden && ViewModel.SelectedEntry?.RequireMasterPasswordReprompt == true && !await ConfirmMasterPasswordAsync(CoreStrings.Get("Dialog_MasterPasswordRequiredTitle"), CoreStrings.Format("Dialog_RepromptRevealPassword", ViewModel.SelectedEntry.Title)))
+            if (custom.IsHidden && ViewModel.SelectedEntry?.RequireMasterPasswordReprompt == true && !await ConfirmMasterPasswordAsync(Strings.Get("Dialog_MasterPasswordRequiredTitle"), Strings.Format("Dialog_RepromptRevealPassword", ViewModel.SelectedEntry.Title)))
                 return;
             custom.IsHidden = !custom.IsHidden;
         }
@@ -361,7 +360,7 @@ public sealed partial class MainWindow : Window {
         // that requires a reprompt. Hiding it again, or a field that isn't hidden, needs no
         // confirmation.
         if (custom.IsHidden && !custom.IsRevealed && ViewModel.SelectedEntry?.RequireMasterPasswordReprompt == true &&
-            !await ConfirmMasterPasswordAsync(CoreStrings.Get("Dialog_MasterPasswordRequiredTitle"), CoreStrings.Format("Dialog_RepromptRevealPassword", ViewModel.SelectedEntry.Title))) {
+            !await ConfirmMasterPasswordAsync(Strings.Get("Dialog_MasterPasswordRequiredTitle"), Strings.Format("Dialog_RepromptRevealPassword", ViewModel.SelectedEntry.Title))) {
             return;
         }
 
