@@ -20,6 +20,7 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
 using Windows.Storage.Pickers;
 using Talvino.App.ViewModels;
+using Talvino.Core.Localization;
 using Talvino.Core.Models;
 using Talvino.Core.Services;
 using System;
@@ -47,12 +48,12 @@ public sealed partial class MainWindow : Window
 
         var nameInput = new TextBox
         {
-            PlaceholderText = Talvino.Core.Localization.Strings.Get("Entry_FieldNamePlaceholder"),
+            PlaceholderText = Strings.Get("Entry_FieldNamePlaceholder"),
             Text = name
         };
         var hiddenCheckBox = new CheckBox
         {
-            Content = Talvino.Core.Localization.Strings.Get("TemplateEditor_HideField"),
+            Content = Strings.Get("TemplateEditor_HideField"),
             IsChecked = isHidden,
             MinWidth = 0
         };
@@ -60,7 +61,7 @@ public sealed partial class MainWindow : Window
         {
             Content = new FontIcon { Glyph = "\uE74D", FontSize = 13 }
         };
-        ToolTipService.SetToolTip(deleteButton, Talvino.Core.Localization.Strings.Get("Entry_DeleteFieldTooltip"));
+        ToolTipService.SetToolTip(deleteButton, Strings.Get("Entry_DeleteFieldTooltip"));
 
         // The click handler captures this pair, so delete removes exactly this row's entry; tuple
         // equality compares the two control references, so rows with identical text stay distinct.
@@ -108,8 +109,8 @@ public sealed partial class MainWindow : Window
         {
             var passwordBox = new PasswordBox
             {
-                Header = Talvino.Core.Localization.Strings.Get("Unlock_MasterPasswordHeader"),
-                PlaceholderText = Talvino.Core.Localization.Strings.Get("MasterPwd_FullPlaceholder")
+                Header = Strings.Get("Unlock_MasterPasswordHeader"),
+                PlaceholderText = Strings.Get("MasterPwd_FullPlaceholder")
             };
 
             var infoBar = new InfoBar
@@ -133,8 +134,8 @@ public sealed partial class MainWindow : Window
             {
                 Title = title,
                 Content = panel,
-                PrimaryButtonText = Talvino.Core.Localization.Strings.Get("Common_Confirm"),
-                CloseButtonText = Talvino.Core.Localization.Strings.Get("Common_Cancel"),
+                PrimaryButtonText = Strings.Get("Common_Confirm"),
+                CloseButtonText = Strings.Get("Common_Cancel"),
                 DefaultButton = ContentDialogButton.Primary,
                 XamlRoot = RootGrid.XamlRoot,
                 RequestedTheme = CurrentDialogTheme
@@ -156,7 +157,7 @@ public sealed partial class MainWindow : Window
                     return true;
 
                 passwordBox.Password = string.Empty;
-                infoBar.Message = Talvino.Core.Localization.Strings.Get("MasterPwd_Invalid");
+                infoBar.Message = Strings.Get("MasterPwd_Invalid");
                 infoBar.IsOpen = true;
             }
         }
@@ -185,8 +186,8 @@ public sealed partial class MainWindow : Window
             var messageBlock = new TextBlock
             {
                 Text = string.IsNullOrEmpty(additionalNote)
-                    ? Talvino.Core.Localization.Strings.Format("Dialog_DeleteConfirmSimpleFormat", itemTypeLabel)
-                    : Talvino.Core.Localization.Strings.Format("Dialog_DeleteConfirmWithNoteFormat", itemTypeLabel, additionalNote),
+                    ? Strings.Format("Dialog_DeleteConfirmSimpleFormat", itemTypeLabel)
+                    : Strings.Format("Dialog_DeleteConfirmWithNoteFormat", itemTypeLabel, additionalNote),
                 TextWrapping = TextWrapping.Wrap
             };
             panel.Children.Add(messageBlock);
@@ -213,7 +214,7 @@ public sealed partial class MainWindow : Window
                 Padding = new Thickness(6, 4, 6, 4),
                 CornerRadius = new CornerRadius(4)
             };
-            ToolTipService.SetToolTip(copyButton, Talvino.Core.Localization.Strings.Get("Dialog_CopyNameTooltip"));
+            ToolTipService.SetToolTip(copyButton, Strings.Get("Dialog_CopyNameTooltip"));
             // Copies the name to the clipboard, then after 200 ms swaps the button glyph for two
             // seconds before restoring the original; failures are logged instead of escaping the
             // async event handler.
@@ -251,7 +252,7 @@ public sealed partial class MainWindow : Window
             // The placeholder shows the exact name the user is expected to type.
             var confirmInput = new TextBox
             {
-                Header = Talvino.Core.Localization.Strings.Get("Dialog_DeleteConfirmTypeNameHeader"),
+                Header = Strings.Get("Dialog_DeleteConfirmTypeNameHeader"),
                 PlaceholderText = itemName
             };
             panel.Children.Add(confirmInput);
@@ -280,10 +281,10 @@ public sealed partial class MainWindow : Window
             // DefaultButton is Close, so pressing Enter cancels instead of deleting.
             dialog = new ContentDialog
             {
-                Title = Talvino.Core.Localization.Strings.Get("Common_Delete"),
+                Title = Strings.Get("Common_Delete"),
                 Content = panel,
-                PrimaryButtonText = Talvino.Core.Localization.Strings.Get("Common_Remove"),
-                CloseButtonText = Talvino.Core.Localization.Strings.Get("Common_Cancel"),
+                PrimaryButtonText = Strings.Get("Common_Remove"),
+                CloseButtonText = Strings.Get("Common_Cancel"),
                 DefaultButton = ContentDialogButton.Close,
                 IsPrimaryButtonEnabled = false,
                 XamlRoot = RootGrid.XamlRoot,

@@ -20,6 +20,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Talvino.App.Controls;
 using Talvino.App.ViewModels;
+using Talvino.Core.Localization;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
 using Windows.System;
@@ -190,8 +191,8 @@ namespace Talvino.App
                 ViewModel,
                 RespondToBrowserPairingRequestAsync,
                 entry => ConfirmMasterPasswordAsync(
-                    Talvino.Core.Localization.Strings.Get("Dialog_MasterPasswordRequiredTitle"),
-                    Talvino.Core.Localization.Strings.Format("Dialog_RepromptCopyPassword", entry.Title)),
+                    Strings.Get("Dialog_MasterPasswordRequiredTitle"),
+                    Strings.Format("Dialog_RepromptCopyPassword", entry.Title)),
                 RestoreFromTray,
                 LockVaultUiImmediate,
                 RunOnUiAsync);
