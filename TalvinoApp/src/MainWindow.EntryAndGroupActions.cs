@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
         }
         else
         {
-            icon.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.MediumSeaGreen);
+            icon.Foreground = new SolidColorBrush(Colors.MediumSeaGreen);
         }
 
         ToolTipService.SetToolTip(button, Strings.Get("Common_Copied"));
@@ -191,7 +191,7 @@ public sealed partial class MainWindow : Window
                 return match;
             }
 
-            current = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(current);
+            current = VisualTreeHelper.GetParent(current);
         }
 
         return null;
@@ -937,7 +937,7 @@ public sealed partial class MainWindow : Window
         {
             // Writes the PNG bytes produced earlier; a write failure goes to a dialog rather than
             // the status line.
-            await Windows.Storage.FileIO.WriteBytesAsync(file, qrBytes);
+            await FileIO.WriteBytesAsync(file, qrBytes);
             ViewModel.StatusMessage = Strings.Format("Status_QrExported", file.Name);
         }
         catch (Exception ex)

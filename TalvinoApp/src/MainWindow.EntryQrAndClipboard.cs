@@ -147,7 +147,7 @@ public sealed partial class MainWindow : Window
         // The white border keeps the code on a light background whatever the dialog theme is.
         var imageHost = new Border
         {
-            Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.White),
+            Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Colors.White),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(12),
             Child = qrImage,

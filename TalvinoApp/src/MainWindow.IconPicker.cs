@@ -65,7 +65,7 @@ public sealed partial class MainWindow
                     FontSize = 11.5,
                     FontWeight = FontWeights.SemiBold,
                     Foreground = secondaryTextBrush,
-                    Margin = new Microsoft.UI.Xaml.Thickness(0, 4, 0, 0)
+                    Margin = new Thickness(0, 4, 0, 0)
                 });
 
                 var iconGrid = new Grid { ColumnSpacing = 6, RowSpacing = 6 };
@@ -89,9 +89,9 @@ public sealed partial class MainWindow
                     {
                         Width = 42,
                         Height = 42,
-                        Padding = new Microsoft.UI.Xaml.Thickness(0),
-                        CornerRadius = new Microsoft.UI.Xaml.CornerRadius(8),
-                        BorderThickness = new Microsoft.UI.Xaml.Thickness(isSelected ? 2 : 1),
+                        Padding = new Thickness(0),
+                        CornerRadius = new CornerRadius(8),
+                        BorderThickness = new Thickness(isSelected ? 2 : 1),
                         Content = new VaultIconView
                         {
                             IconName = captured.Name,
@@ -125,7 +125,7 @@ public sealed partial class MainWindow
                     Text = Strings.Get("Icons_NoMatches"),
                     FontSize = 12,
                     Foreground = secondaryTextBrush,
-                    Margin = new Microsoft.UI.Xaml.Thickness(0, 8, 0, 8)
+                    Margin = new Thickness(0, 8, 0, 8)
                 });
         };
         buildCategories(string.Empty);
@@ -139,7 +139,7 @@ public sealed partial class MainWindow
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             MaxHeight = 420,
-            Padding = new Microsoft.UI.Xaml.Thickness(0, 0, 12, 0),
+            Padding = new Thickness(0, 0, 12, 0),
             Content = categoriesPanel
         };
 

@@ -14,11 +14,6 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Talvino.Core.Models;
-using Application = Microsoft.UI.Xaml.Application;
-using CoreWindow = Microsoft.UI.Windowing.AppWindow;
-using GridLength = Microsoft.UI.Xaml.GridLength;
-using GridUnitType = Microsoft.UI.Xaml.GridUnitType;
-using RoutedEventArgs = Microsoft.UI.Xaml.RoutedEventArgs;
 
 namespace Talvino.App;
 

@@ -113,7 +113,7 @@ public sealed partial class MainWindow : Window
         if (!ViewModel.IsUnlocked || _auditBreachCts is not null)
             return;
 
-        _auditBreachCts = new System.Threading.CancellationTokenSource();
+        _auditBreachCts = new CancellationTokenSource();
         // Puts the panel in its busy state with zero counts before the first progress report
         // arrives.
         AuditPanel.SetBreachCheckState(true, 0, 0);

@@ -284,7 +284,7 @@ public sealed partial class MainWindow : Window
                     categoriesPanel.Children.Add(new TextBlock
                     {
                         Text = group.Category,
-                        Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["CaptionTextBlockStyle"],
+                        Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"],
                         Foreground = secondaryTextBrush
                     });
 

@@ -75,8 +75,8 @@ public sealed class CsvImportDialog
     public static Task<CsvColumnMapping?> ShowAsync(
         CsvInspectionResult inspection,
         MainViewModel viewModel,
-        Microsoft.UI.Xaml.XamlRoot xamlRoot,
-        Microsoft.UI.Xaml.ElementTheme requestedTheme)
+        XamlRoot xamlRoot,
+        ElementTheme requestedTheme)
     {
         ArgumentNullException.ThrowIfNull(inspection);
         ArgumentNullException.ThrowIfNull(viewModel);
@@ -86,7 +86,7 @@ public sealed class CsvImportDialog
         return dialog.ShowInternalAsync(xamlRoot, requestedTheme);
     }
 
-    private async Task<CsvColumnMapping?> ShowInternalAsync(Microsoft.UI.Xaml.XamlRoot xamlRoot, Microsoft.UI.Xaml.ElementTheme requestedTheme)
+    private async Task<CsvColumnMapping?> ShowInternalAsync(XamlRoot xamlRoot, ElementTheme requestedTheme)
     {
         var host = new ScrollViewer
         {

@@ -3199,9 +3199,9 @@ public sealed class MainViewModel : ObservableObject
 
                 sessionToken.ThrowIfCancellationRequested();
                 // FileMode.Create replaces any existing file at the path.
-                using var stream = new System.IO.FileStream(
-                    filePath, System.IO.FileMode.Create, System.IO.FileAccess.Write,
-                    System.IO.FileShare.None, bufferSize: 65536);
+                using var stream = new FileStream(
+                    filePath, FileMode.Create, FileAccess.Write,
+                    FileShare.None, bufferSize: 65536);
                 _qrService.GenerateVaultQrPdf(pdfEntries, stream, includePublicMetadata: includePublicMetadata);
 
                 return (pdfEntries.Count, (IReadOnlyList<string>)skipped);
