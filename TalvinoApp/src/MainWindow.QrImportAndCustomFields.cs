@@ -858,7 +858,7 @@ namespace Talvino.App
 
         private async void ToggleCustomFieldRevealButton_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is not Button { Tag: CustomFieldItemViewModel item } button)
+            if (sender is not Button { Tag: CustomFieldItemViewModel item })
             {
                 return;
             }
@@ -897,7 +897,7 @@ namespace Talvino.App
 
         private async void ToggleCustomFieldHiddenButton_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Button { Tag: CustomFieldItemViewModel item } button)
+            if (sender is Button { Tag: CustomFieldItemViewModel item })
             {
                 // Making a field hidden leaves it revealed at first, then applies the same copy,
                 // wait, clear and re-hide cycle as the reveal button when auto-clear is enabled.
@@ -933,7 +933,7 @@ namespace Talvino.App
 
         private async void CopyCustomFieldButton_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Button { Tag: CustomFieldItemViewModel item } button)
+            if (sender is Button { Tag: CustomFieldItemViewModel item })
             {
                 // Copies the value right away; the clear below only runs when the configured
                 // auto-clear seconds are positive.
