@@ -324,7 +324,7 @@ public sealed partial class MainWindow : Window
             };
             stackPanel.Children.Add(new TextBlock
             {
-                Text = Strings.Format("PinConfig_InfoFormat", 5),
+                Text = Strings.Format("PinConfig_InfoFormat", QuickUnlockService.MaxPinAttempts),
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = GetThemeBrush("PwTextSecondaryBrush")
             });

@@ -166,8 +166,8 @@ public sealed partial class SettingsView : UserControl
             SetPinButton.Content = pinEnabled ? Strings.Get("Settings_ChangePin") : Strings.Get("Settings_SetPin");
             RemovePinButton.Visibility = pinEnabled ? Visibility.Visible : Visibility.Collapsed;
             PinStatusText.Text = pinEnabled
-                ? Strings.Format("Settings_AppPinActive", 5)
-                : Strings.Format("Settings_AppPinNotSetFormat", 5);
+                ? Strings.Format("Settings_AppPinActive", QuickUnlockService.MaxPinAttempts)
+                : Strings.Format("Settings_AppPinNotSetFormat", QuickUnlockService.MaxPinAttempts);
         }
         finally
         {
